@@ -129,6 +129,7 @@ namespace MagicFinder {
                 FlowLayoutPanel bar = Bar(f); bar.Height = 58;
                 bar.Controls.Add(Btn("Refresh license", delegate { f.Close(); RefreshDesk(true); }, 135));
                 bar.Controls.Add(Btn("Backups...", delegate { ShowBackups(); }, 125));
+                bar.Controls.Add(Btn("Open diagnostic log", delegate { DiagnosticLog.Open(); }, 160));
                 bar.Controls.Add(Btn("Save", delegate {
                     // Index 1 means full path; this depends on the item order set for scope.
                     Pref.Theme = theme.Text; Pref.SearchFullPath = scope.SelectedIndex == 1; Pref.FontSize = (float)size.Value;

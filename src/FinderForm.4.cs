@@ -227,7 +227,7 @@ static void fi(object sender,FormClosedEventArgs e){DiagnosticLog.Write("normal_
 static DeskSnapshot gk(){return Gate.Online();}
 static readonly string[] BackupNames={"settings.xml","ui.json","links.xml","categories.xml","notes.xml"};
 static string hs(OrderItem x){return x.supplier;}
-string ja(){return OrderRequest(new Dictionary<string,object>{{"op","suppliers"},{"team",snapshot.desk.team}});}
+string SupplierListRequest(){return OrderRequest(new Dictionary<string,object>{{"op","suppliers"},{"team",snapshot.desk.team}});}
 class ArrangeScope{
 public string Key;public string Name;public DeskLink[] Links;
 public override string ToString(){return Name;}}

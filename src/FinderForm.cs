@@ -62,7 +62,7 @@ namespace MagicFinder {
             switching=false;if(before!=database.Checked)SetSourceTypes();SaveSourceSelection();foreach(CheckBox c in sourcePanel.Controls.OfType<CheckBox>())StyleSource(c);LayoutSources();
         }
         void SetSourceTypes(){
-            lastDatabase=database.Checked;editingTypes=true;for(int i=0;i<types.Items.Count;i++)types.SetItemChecked(i,Pref.FileTypes.Any(t=>String.Equals(t.Pattern,(string)types.Items[i],StringComparison.OrdinalIgnoreCase)));if(types.CheckedItems.Contains("*")){for(int i=0;i<types.Items.Count;i++)if((string)types.Items[i]!="*")types.SetItemChecked(i,false);}
+            lastDatabase=database.Checked;editingTypes=true;for(int i=0;i<types.Items.Count;i++)types.SetItemChecked(i,Pref.FileTypes.Any(t=>t.Selected&&String.Equals(t.Pattern,(string)types.Items[i],StringComparison.OrdinalIgnoreCase)));if(types.CheckedItems.Contains("*")){for(int i=0;i<types.Items.Count;i++)if((string)types.Items[i]!="*")types.SetItemChecked(i,false);}
             editingTypes=false;UpdateTypes(-1,false);
         }
         /// <summary>

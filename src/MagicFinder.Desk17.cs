@@ -130,118 +130,12 @@ namespace MagicFinder
             backOrder.Enabled = !orderBusy && offset > 0; nextOrder.Enabled = !orderBusy && more;
         }
         static string OrderRequest(Dictionary<string, object> v) { return Gate.J().Serialize(Local15.Request("api/orders", v)); }
-        async void ReadOrders()
-        {
-            if (!Managed || orderBusy) return;
-            int current = ++generation; orderBusy = true; OrderButtons(); orders.Cursor = Cursors.WaitCursor; status.Text = "Loading orders...";
-            try
-            {
-                var response = await Gate.Send(delegate(string gateway) { return OrderRequest(new Dictionary<string, object> { { "v", 2 }, { "mode", "list" }, { "gateway", gateway }, { "token", snapshot.token }, { "history", history.Checked }, { "offset", offset }, { "limit", 25 } }); }, null, 15000);
-                // A newer read, history toggle or reset has bumped generation since this request
-                // left, so its reply is discarded.
-                if (current != generation) return;
-                var json = Gate.J().Deserialize<Dictionary<string, object>>(response);
-                // Falls back to "username" when the reply has no "identity".
-                string identity = json.ContainsKey("identity") ? (string)json["identity"] : json.ContainsKey("username") ? (string)json["username"] : null;
-                if (!(bool)json["ok"]) throw new Exception(identity != null && Identity.Supplier(identity) ? "That supplier login cannot open Magic Desk." : (string)json["error"]);
-                // Change rows (added, changed, reverted) are listed before the current items.
-                var changes = (Dictionary<string, object>[])json["changes"]; var all = (Dictionary<string, object>[])json["items"]; more = (bool)json["more"];
-                orders.BeginUpdate(); orders.Items.Clear(); orders.Groups.Clear();
-                Action<ListViewItem, Dictionary<string, object>, string> fill = delegate(ListViewItem row, Dictionary<string, object> item, string type)
-                {
-                    string supplier = (string)item["supplier"];
-                    // Rows from "new" changes carry a null price. ChangeOrder uses that to refuse
-                    // editing them.
-                    row.Tag = new OrderItem((long)item["id"], supplier, type == "new" ? null : (double?)item["price"], item.ContainsKey("link") ? (string)item["link"] : null);
-                    row.SubItems.Add(supplier); row.SubItems.Add((string)item["part"]);
-                    row.SubItems.Add(type == "new" || type == "changed" ? "Unordered" : type == "reverted" ? "Reverted" : item.ContainsKey("status") ? (string)item["status"] : ""); row.SubItems.Add((string)item["description"]);
-                    row.SubItems.Add(type == "changed" ? (string)item["old_description"] : type == "reverted" ? "Changed back" : type == "new" ? "—" : ((double?)item["saving"]).HasValue ? ((double)item["saving"]).ToString("0.00") : "—");
-                    row.SubItems.Add(type == "changed" ? (string)item["replaced"] : type == "reverted" ? (string)item["reverted"] : type == "new" ? "—" : ((double?)item["price"]).HasValue ? ((double)item["price"]).ToString("0.00") : "—");
-                    row.SubItems.Add(London(item.ContainsKey("added") ? (string)item["added"] : null)); row.SubItems.Add(London(item.ContainsKey("ordered") ? (string)item["ordered"] : null));
-                    // Every sub-item carries the OrderItem, so a hit on any column resolves to the
-                    // order.
-                    foreach (ListViewItem.ListViewSubItem part in row.SubItems) part.Tag = row.Tag;
-                };
-                foreach (Dictionary<string, object> item in changes)
-                {
-                    string heading = (string)item["heading"], type = (string)item["type"]; ListViewGroup group = null;
-                    // Groups are reused by heading name. An empty heading leaves the row
-                    // ungrouped.
-                    if (!string.IsNullOrEmpty(heading)) { group = orders.Groups.Cast<ListViewGroup>().FirstOrDefault(g => g.Name == heading) ?? new ListViewGroup(heading, heading) { Name = heading }; if (orders.Groups.Cast<ListViewGroup>().All((g) => g != group)) orders.Groups.Add(group); }
-                    ListViewItem row = new ListViewItem { Text = type == "new" ? "Added" : type == "changed" ? "Changed" : "Reverted", ForeColor = type == "new" ? MagicDesk.ScreenColour.Success : type == "changed" ? Color.Orange : Color.Black, BackColor = MagicDesk.ScreenColour.BackGround, UseItemStyleForSubItems = false, Group = group }; fill(row, item, type); orders.Items.Add(row);
-                }
-                foreach (Dictionary<string, object> item in all)
-                {
-                    string heading = (string)item["heading"]; ListViewGroup group = null;
-                    if (!string.IsNullOrEmpty(heading)) { group = orders.Groups.Cast<ListViewGroup>().FirstOrDefault(g => g.Name == heading) ?? new ListViewGroup(heading, heading) { Name = heading }; if (orders.Groups.Cast<ListViewGroup>().All(g => g != group)) orders.Groups.Add(group); }
-                    ListViewItem row = new ListViewItem { Text = history.Checked ? "Ordered" : "Active", Group = group }; fill(row, item, "active"); orders.Items.Add(row);
-                }
-                // The layout is reloaded after filling so the view's stored widths and column
-                // order apply.
-                orders.EndUpdate(); LoadOrderLayout(); OrderButtons(); status.Text = identity ?? (history.Checked ? "Order history." : "Orders.");
-            }
-            catch (TimeoutException) { status.Text = "Weak signal - Magic Desk is waiting."; } catch (Exception e) { status.Text = e.Message; }
-            finally { orders.Cursor = Cursors.Default; orderBusy = false; OrderButtons(); }
-        }
-        async void ChangeOrder(string op)
-        {
-            if (!Managed || orderBusy) return;
-            if (op != "add")
-            {
-                // Every operation except add needs exactly one selected row that carries an
-                // OrderItem.
-                if (orders.SelectedItems.Count != 1 || !(orders.SelectedItems[0].Tag is OrderItem)) { status.Text = op == "delete" ? "Select one order row." : "Select one active order."; return; }
-                OrderItem item = (OrderItem)orders.SelectedItems[0].Tag;
-                if (op == "edit" && item.price == null) { status.Text = "Edit active orders only."; return; }
-                if (op == "delete" && MessageBox.Show(this, "Delete " + item.supplier + " " + item.part + "?", "Magic Desk", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-                orderBusy = true; OrderButtons(); try
-                {
-                    var json = Gate.J().Deserialize<Dictionary<string, object>>(await Gate.Send(delegate(string gateway) { return OrderRequest(new Dictionary<string, object> { { "v", 2 }, { "mode", op }, { "gateway", gateway }, { "token", snapshot.token }, { "supplier", item.supplier }, { "id", item.id } }); }, null, 15000));
-                    if (!(bool)json["ok"]) throw new Exception((string)json["error"]); status.Text = (string)json["message"]; ReadOrders();
-                }
-                catch (TimeoutException) { status.Text = "Weak signal - Magic Desk is waiting."; } catch (Exception e) { status.Text = e.Message; }
-                finally { orderBusy = false; OrderButtons(); }
-                return;
-            }
-            string labels = "Supplier|Part No.|Description|Price|Heading|Link";
-            // Price defaults to 0.01; every other field starts empty.
-            string[] defaults = labels.Split(new[] { '|' }).Select(x => x.Equals("Price", StringComparison.Ordinal) ? "0.01" : "").ToArray();
-            // Values come back in label order: 0 supplier, 1 part, 2 description, 3 price, 4
-            // heading, 5 link.
-            string[] values = EditFields("Order", labels.Split(new[] { '|' }), defaults);
-            if (values == null) return;
-            decimal price;
-            if (!decimal.TryParse(values[3], out price) || price <= 0) { MessageBox.Show(this, "Enter a valid price over £0.00."); return; }
-            // Polls the proof request every 500 ms for up to 30 seconds. A null activity means the
-            // tap has not been seen yet, so the loop keeps waiting.
-            orderBusy = true; OrderButtons(); System.Diagnostics.Stopwatch wait = System.Diagnostics.Stopwatch.StartNew(); status.Text = "Tap again on activity light";
-            while (wait.Elapsed.TotalSeconds < 30)
-            {
-                try
-                {
-                    var response = Gate.J().Deserialize<Dictionary<string, object>>(await Gate.Send(delegate(string gateway) { return OrderRequest(new Dictionary<string, object> { { "v", 2 }, { "mode", "proof" }, { "gateway", gateway }, { "token", snapshot.token }, { "part", values[1] } }); }, null, 15000));
-                    string activity = (string)response["activity"];
-                    if (activity != null)
-                    {
-                        // 16 random bytes give a 32-character uppercase hex nonce, new for each
-                        // attempt.
-                        byte[] data = new byte[16]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(data); string nonce = BitConverter.ToString(data).Replace("-", "");
-                        // HMAC-SHA512 keyed by the session token over part number + nonce +
-                        // activity, sent as 128 uppercase hex characters.
-                        string proof = BitConverter.ToString(new HMACSHA512(Encoding.UTF8.GetBytes(snapshot.token)).ComputeHash(Encoding.UTF8.GetBytes(values[1] + nonce + activity))).Replace("-", "");
-                        var json = Gate.J().Deserialize<Dictionary<string, object>>(await Gate.Send(delegate(string gateway) { return OrderRequest(new Dictionary<string, object> { { "v", 2 }, { "mode", "add" }, { "gateway", gateway }, { "token", snapshot.token }, { "supplier", values[0] }, { "part", values[1] }, { "description", values[2] }, { "price", price.ToString(System.Globalization.CultureInfo.InvariantCulture) }, { "heading", values[4] }, { "link", values[5] }, { "nonce", nonce }, { "proof", proof } }); }, null, 15000));
-                        // orderBusy is cleared first because ReadOrders returns immediately while
-                        // it is set.
-                        if (!(bool)json["ok"]) throw new Exception((string)json["error"]); status.Text = (string)json["message"]; orderBusy = false; ReadOrders(); return;
-                    }
-                }
-                catch (TimeoutException) { status.Text = "Weak signal - Magic Desk is waiting."; }
-                catch (Exception e) { status.Text = e.Message; orderBusy = false; OrderButtons(); return; }
-                await System.Threading.Tasks.Task.Delay(500);
-            }
-            status.Text = wait.Elapsed.TotalSeconds < 30 ? "Weak signal - Magic Desk is waiting." : "Tap was not seen. Please try again.";
-            orderBusy = false; OrderButtons();
-        }
+        static Dictionary<string, object> Obj(string key, object value) { return new Dictionary<string, object> { { key, value } }; }
+        /// <summary>
+        /// Adds the operation, the desk's team and the configuration version the caller saw to data
+        /// and posts it to the orders route.
+        /// </summary>
+        string PostVerified(string op, int version, Dictionary<string, object> data) { data["op"] = op; data["team"] = snapshot.desk.team; data["configVersion"] = version; return OrderRequest(data); }
         void SaveSourceSelection()
         {
             // Skipped while RestoreSources sets the boxes, so those programmatic changes are not
@@ -351,10 +245,6 @@ namespace MagicFinder
         /// shown in a message box.
         /// </summary>
         void OrderClick(object sender, MouseEventArgs e) { if (e.Button != MouseButtons.Left) return; ListViewHitTestInfo h = orders.HitTest(e.Location); if (h.Item == null || h.SubItem == null || h.Item.SubItems.IndexOf(h.SubItem) != 1) return; OrderItem o = h.Item.Tag as OrderItem; if (o == null || string.IsNullOrEmpty(o.link)) return; try { OpenTarget(Local15.Resolve(o.link)); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Open link"); } }
-        /// <summary>
-        /// Failures of the activity ping are ignored.
-        /// </summary>
-        async void PingActive() { try { await Gate.Send(delegate(string gateway) { return MagicDesk.S.Json(new { v = 2, mode = "active", gateway = gateway, token = snapshot.token }); }, null, 15000); } catch { } }
         /// <summary>
         /// A hidden entry hides that category and everything below it, ignoring case. "Tools" hides
         /// "tools/drills" but not "Toolset".

@@ -108,5 +108,67 @@ namespace MagicFinder
         readonly Font linkTileFont;
         readonly ToolTip linkTip;
         readonly ContextMenuStrip orderCopyMenu;
+
+        public FinderForm(string baseDir)
+        {
+            this.baseDir = baseDir;
+            Pref = Preferences.Load(baseDir);
+            categoryHeadingFont = new Font("Segoe UI", 13, FontStyle.Bold);
+            subcategoryFont = new Font("Segoe UI", 10, FontStyle.Bold);
+            supplierFont = new Font("Segoe UI", 9, FontStyle.Bold);
+            sourceRegular = new Font("Segoe UI", 10);
+            sourceBold = new Font("Segoe UI", 10, FontStyle.Bold);
+            linkTileFont = new Font("Segoe UI", 9);
+            linkTip = new ToolTip();
+            orderCopyMenu = new ContextMenuStrip();
+            reminderTimer = new Timer { Interval = 30000 };
+            popup = new ToolStripDropDown();
+            notesTab = new Button { Text = "Notes" };
+            orderTab = new Button { Text = "To Order" };
+            notesPage = new Panel();
+            ordersPage = new Panel();
+            tiles = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+            personal = new List<DeskLink>();
+            extraCategories = new List<string>();
+            scratch = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical };
+            tasks = Table("Name", "Added", "Priority", "Heading", "Due");
+            sorting = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
+            todos = new List<XElement>();
+            autosave = new Timer { Interval = 1000 };
+            orders = Table("Item", "Link", "Part No.", "Description", "Quantity", "Added by", "Ordered by", "Ordered");
+            history = new CheckBox { Text = "History", AutoSize = true };
+            poll = new Timer { Interval = 60000 };
+            activeTimer = new Timer { Interval = 3600000 };
+            timer.Interval = 100;
+            images["folder"] = FolderIcon();
+
+            Text = "Magic Desk"; ClientSize = new Size(1100, 680); MinimumSize = new Size(900, 560); StartPosition = FormStartPosition.CenterScreen;
+            title.Text = "Magic Desk"; title.SetBounds(76, 24, 210, 36); title.Font = new Font("Segoe UI", 16, FontStyle.Bold);
+            tabSearch.Text = "Search"; tabLinks.Text = "Links";
+            settings.SetBounds(1038, 23, 38, 38); settings.Anchor = AnchorStyles.Top | AnchorStyles.Right; settings.AccessibleName = "Settings";
+            query.SetBounds(24, 84, 650, 30); query.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; query.Font = new Font("Segoe UI", 11);
+            typesButton.SetBounds(686, 82, 220, 34); typesButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            search.Text = "Search"; search.SetBounds(916, 82, 160, 34); search.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            database.Text = "Database"; sourcePanel.Controls.Add(database);
+            sourcePanel.SetBounds(24, 126, 1052, 84); sourcePanel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; sourcePanel.AutoScroll = true;
+            Grid.SetBounds(24, 220, 1052, 414); Grid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            Grid.VirtualMode = true; Grid.ReadOnly = true; Grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; Grid.MultiSelect = true;
+            Grid.AllowUserToAddRows = Grid.AllowUserToDeleteRows = Grid.AllowUserToResizeRows = false; Grid.RowHeadersVisible = false; Grid.BorderStyle = BorderStyle.None;
+            Grid.Columns.Add(new DataGridViewImageColumn { HeaderText = "", Width = 40 });
+            Grid.Columns.Add(new DataGridViewImageColumn { HeaderText = "Type", Width = 70, SortMode = DataGridViewColumnSortMode.Programmatic });
+            Grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Name", Width = 320, SortMode = DataGridViewColumnSortMode.Programmatic });
+            Grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Path", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, SortMode = DataGridViewColumnSortMode.Programmatic });
+            status.SetBounds(24, 644, 760, 24); status.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            footer.Text = "Magic Desk Rev 0.17"; footer.TextAlign = ContentAlignment.MiddleRight; footer.SetBounds(796, 644, 280, 24); footer.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            menu.Items.Add("Copy files", null, ey); menu.Items.Add("Copy paths", null, ez);
+            Controls.AddRange(new Control[] { title, settings, query, typesButton, search, sourcePanel, Grid, status, footer });
+
+            settings.Click += eq; sourcePanel.Resize += er; database.CheckedChanged += es; search.Click += et;
+            Grid.ColumnHeaderMouseClick += eu; Grid.CellValueNeeded += ev; Grid.CellToolTipTextNeeded += ew; Grid.CellMouseClick += ex;
+            Grid.MouseDown += fa; Grid.MouseUp += fb; Grid.MouseMove += fc; Grid.KeyDown += fd;
+            timer.Tick += fe; Shown += ff; status.TextChanged += fg; FormClosing += fh; FormClosed += fi;
+
+            BuildTypes(); ApplyGrid(); InitDesk(new Control[] { query, search, typesButton, sourcePanel, Grid });
+        }
     }
 }

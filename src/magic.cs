@@ -15,7 +15,7 @@ using System.Net;
 namespace MagicFinder
 {
   public partial class FinderForm:Form{
-    async void Suppliers(){
+    async void ManageSuppliers(){
       if(orderBusy||!Managed||!snapshot.desk.order)return;
       // Set before the first await, so a second click during loading returns at the guard above.
       // It is reset in finally.
@@ -33,7 +33,7 @@ namespace MagicFinder
         if(op=="supplier-delete"&&MessageBox.Show(d,"Remove this supplier from suggestions for everyone in this group? Existing orders stay unchanged.","Suppliers",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
         saving=true;b.Enabled=false;
         try{
-          await Task.Run(()=>PostVerified(op,snapshot.version,Obj("name",n)));
+          await Task.Run(()=>PostVerified(op,snapshot.configVersion,Obj("name",n)));
           await LoadSuppliers();
           // The text box is cleared only after success, so a failed add keeps the typed name.
           if(!d.IsDisposed){l.Items.Clear();l.Items.AddRange(suppliers);t.Clear();}

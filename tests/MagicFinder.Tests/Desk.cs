@@ -55,7 +55,11 @@ namespace MagicFinder.Tests {
             }
             return null;
         }
-        public static Button Button(Control root, string text) { return Find<Button>(root, b => b.Text == text); }
+        public static Button Button(Control root, string text) { return Find<Button>(root, b => b.Text.Replace("&", "") == text); }
+        /// <summary>The text boxes and combo boxes of a dialog, in the order they were added.</summary>
+        public static Control[] Fields(Control root) { return root.Controls.Cast<Control>().Where(c => c is TextBox || c is ComboBox).ToArray(); }
+        /// <summary>A \\server\share path that MONO_IOMAP maps back to the local path.</summary>
+        public static string Unc(string path) { return @"\\" + path.Replace('/', '\\').TrimStart('\\'); }
         /// <summary>
         /// Answers dialogs the program opens: each step waits for an open form whose title is
         /// `title`, lets `act` fill it, then presses its button `press`.

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using MagicFinder;
+using Xunit;
+
+namespace MagicFinder.Tests {
+    /// <summary>One test for each job, driven through the main window as the program joins it.</summary>
+    public class JobTests {
+        static string OpenLog() { return File.Exists("/tmp/magicdesk-open.log") ? File.ReadAllText("/tmp/magicdesk-open.log") : ""; }
+        static string Status(FinderForm f) { return Desk.Get<Label>(f, "status").Text; }
+
+        [Fact]
+        public void PlainStartMigratesIdentityAndGateRefuses() {
+            string dir = Desk.Fresh(), legacy = Path.Combine(dir, "legacy");
+            string id = LicenseIdentity.LoadOrCreate(Path.Combine(legacy, "license-test.dat")).Id;
+            Local15.Prepare(legacy);
+            Assert.Equal(id, LicenseIdentity.LoadOrCreate(LicenseIdentity.DefaultPath).Id);
+            Assert.False(Gate.Start());
+            string report = File.ReadAllText(Path.Combine(dir, "startup-diagnostic.txt"));
+            Assert.Contains("Check HTTP status: 401", report);
+            Assert.Contains("Server status: rejected", report);
+            Assert.False(File.Exists(Gate.PathName));
+        }
+
+        [Fact]
+        public void LicenceDiagnosticEndsRejected() {
+            Desk.Fresh();
+            using (LicenseTestForm f = new LicenseTestForm()) {
+                f.Show(); Desk.Button(f, "Register / check").PerformClick();
+                Assert.True(Desk.Pump(() => Desk.Find<Label>(f, l => l.Text.StartsWith("REJECTED")) != null));
+                Assert.Contains("Registration HTTP status: 200", Desk.Find<TextBox>(f, t => true).Text);
+                Assert.True(Desk.Button(f, "Save report...").Enabled);
+            }
+        }
+
+        [Fact]
+        public void MainWindowPacksLicensedTabsAndOpensStartTab() {
+            Desk.Fresh(); Local15.Options.StartTab = 2;
+            DeskSnapshot s = Desk.Snapshot(); s.desk.links = false;
+            using (FinderForm f = Desk.Open(s)) {
+                Assert.False(Desk.Get<Button>(f, "tabLinks").Visible);
+                Assert.Equal(426, Desk.Get<Button>(f, "notesTab").Left);
+                Assert.Equal(2, Desk.Get<int>(f, "page"));
+                Assert.True(Desk.Get<Panel>(f, "notesPage").Visible);
+                Assert.False(Desk.Get<TextBox>(f, "query").Visible);
+            }
+        }
+
+        /// <summary>A database file list of paths under this test's folder, written as \\server\share paths.</summary>
+        static string Database(string dir, params string[] names) {
+            foreach (string n in names) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, n))); File.WriteAllText(Path.Combine(dir, n), n); }
+            File.WriteAllLines(Path.Combine(dir, "db.txt"), names.Select(n => Desk.Unc(Path.Combine(dir, n))).Concat(new[] { "", Desk.Unc(Path.Combine(dir, names[0])) }));
+            Local15.Options.CompanyRoot = dir;
+            return @"%CompanyRoot%\db.txt";
+        }
+
+        static FinderForm Searched(string dir, string term) {
+            FinderForm f = Desk.Open(Desk.Snapshot(Database(dir, @"a/part-1.ard", @"b/part-2.mcam", @"c/part-3.pdf", @"d/other.ard")));
+            Desk.Get<TextBox>(f, "query").Text = term;
+            Desk.Get<Button>(f, "search").PerformClick();
+            Desk.Pump(() => Desk.Get<Button>(f, "search").Text == "Search" && Desk.Get<Scan>(f, "scan") == null);
+            return f;
+        }
+
+        [Fact]
+        public void SearchFindsDatabaseFilesOfTheSelectedTypes() {
+            string dir = Desk.Fresh();
+            using (FinderForm f = Searched(dir, "part*")) {
+                Assert.True(Desk.Get<CheckBox>(f, "database").Checked);
+                Assert.Equal("2 files found", Status(f));
+                Assert.Equal(new[] { "part-1.ard", "part-2.mcam" }, f.Rows.Select(r => r.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void FileTypesAreExclusiveAndRemembered() {
+            string dir = Desk.Fresh();
+            using (FinderForm f = Searched(dir, "part")) {
+                CheckedListBox types = Desk.Get<CheckedListBox>(f, "types");
+                types.SetItemChecked(types.Items.IndexOf("*"), true);
+                Assert.Equal(new[] { "*" }, types.CheckedItems.Cast<string>());
+                Assert.Contains("All file types", Desk.Get<Button>(f, "typesButton").Text);
+                types.SetItemChecked(types.Items.IndexOf("*.pdf"), true);
+                types.SetItemChecked(types.Items.IndexOf("*.txt"), true);
+                Assert.Equal(new[] { "*.txt", "*.pdf" }, types.CheckedItems.Cast<string>());
+                Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked = true;
+                Assert.False(Desk.Get<CheckBox>(f, "database").Checked);
+            }
+            using (FinderForm f = Desk.Open(Desk.Snapshot(@"%CompanyRoot%\db.txt"))) {
+                Assert.Equal(new[] { "*.txt", "*.pdf" }, Desk.Get<CheckedListBox>(f, "types").CheckedItems.Cast<string>());
+                Assert.False(Desk.Get<CheckBox>(f, "database").Checked);
+                Assert.True(Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked);
+            }
+        }
+
+        [Fact]
+        public void ResultsSortShowBadgesOpenAndCopy() {
+            string dir = Desk.Fresh(); Local15.Options.Pdf = "Chrome";
+            Preferences all = new Preferences(); all.FileTypes.ForEach(t => t.Selected = t.Pattern == "*"); all.Save();
+            using (FinderForm f = Searched(dir, "part")) {
+                DataGridView grid = f.Grid;
+                var header = new DataGridViewCellMouseEventArgs(2, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                Desk.Call(f, "eu", grid, header);
+                Assert.Equal(new[] { "part-1.ard", "part-2.mcam", "part-3.pdf" }, f.Rows.Select(r => r.Name));
+                Desk.Call(f, "eu", grid, header);
+                Assert.Equal("part-3.pdf", f.Rows[0].Name);
+                Assert.IsType<Bitmap>(grid.Rows[1].Cells[1].Value);
+                var tip = (DataGridViewCellToolTipTextNeededEventArgs)typeof(DataGridViewCellToolTipTextNeededEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)[0].Invoke(new object[] { "", 1, 1 });
+                Desk.Call(f, "ew", grid, tip);
+                Assert.Equal("Mastercam", tip.ToolTipText);
+                string before = OpenLog();
+                foreach (int column in new[] { 0, 1 })
+                    Desk.Call(f, "ex", grid, new DataGridViewCellMouseEventArgs(column, 0, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                Assert.True(Desk.Pump(() => OpenLog().Substring(before.Length).Contains("chrome.exe"), 5000), OpenLog());
+                Assert.Contains("explorer.exe /select,", OpenLog().Substring(before.Length));
+                Assert.Contains("part-3.pdf", OpenLog().Substring(before.Length));
+                grid.ClearSelection(); grid.Rows[0].Selected = true; grid.Rows[1].Selected = true;
+                Desk.Get<ContextMenuStrip>(f, "menu").Items[1].PerformClick();
+                Assert.Equal(f.Rows[0].Path + Environment.NewLine + f.Rows[1].Path, Clipboard.GetText());
+                Desk.Call(f, "fd", grid, new KeyEventArgs(Keys.Control | Keys.C));
+                Assert.Equal("Files copied to clipboard.", Status(f));
+            }
+        }
+    }
+}

@@ -73,7 +73,9 @@ namespace MagicFinder.Tests {
                 if (form == null) return;
                 var step = steps[next++];
                 step.act?.Invoke(form);
-                Button(form, step.press).PerformClick();
+                // Queued, so the tick returns first: Mono fires no tick while one is still running,
+                // and the press may open the next dialog.
+                form.BeginInvoke((Action)(() => Button(form, step.press).PerformClick()));
             };
             timer.Start(); return timer;
         }

@@ -126,5 +126,85 @@ namespace MagicFinder.Tests {
                 Assert.Equal("Files copied to clipboard.", Status(f));
             }
         }
+
+        [Fact]
+        public void LinksPinOpenAddAndSurviveReload() {
+            string dir = Desk.Fresh(); Local15.Options.Web = "Chrome";
+            using (FinderForm f = Desk.Open()) {
+                Desk.Get<Button>(f, "tabLinks").PerformClick();
+                FlowLayoutPanel tiles = Desk.Get<FlowLayoutPanel>(f, "tiles");
+                Desk.Button(tiles, "Intranet").ContextMenuStrip.Items[0].PerformClick();
+                Assert.Equal("Favorites", tiles.Controls[0].Text);
+                string before = OpenLog();
+                Desk.Button(tiles, "Intranet").PerformClick();
+                Assert.True(Desk.Pump(() => OpenLog().Substring(before.Length).Contains("chrome.exe https://intranet.example/"), 5000), OpenLog());
+                using (Desk.Answer(("Add link", d => { Control[] b = Desk.Fields(d); b[0].Text = "Shop/Floor"; b[1].Text = "Drawings"; b[2].Text = @"\\srv\share\drawings"; }, "Save")))
+                    Desk.Button(f, "Add link").PerformClick();
+                Assert.NotNull(Desk.Button(tiles, "Drawings"));
+                Assert.Contains("Floor", tiles.Controls.Cast<Control>().Select(c => c.Text));
+            }
+            using (FinderForm f = Desk.Open()) {
+                FlowLayoutPanel tiles = Desk.Get<FlowLayoutPanel>(f, "tiles");
+                Assert.Equal("Favorites", tiles.Controls[0].Text);
+                Assert.Equal("Shop/Floor", XElement.Load(Path.Combine(dir, "links.xml")).Element("link").Attribute("category").Value);
+                Assert.NotNull(Desk.Button(tiles, "Drawings"));
+            }
+        }
+
+        [Fact]
+        public void CategoriesDialogAddsMovesAndHides() {
+            Desk.Fresh();
+            using (FinderForm f = Desk.Open()) {
+                Desk.Get<Button>(f, "tabLinks").PerformClick();
+                Func<Form, ListBox> list = d => Desk.Find<ListBox>(d, l => true);
+                using (Desk.Answer(("Link categories", null, "Add"), ("Category / subcategory", d => Desk.Fields(d)[0].Text = "Jigs/Drills", "Save"),
+                    ("Link categories", d => list(d).SelectedItem = "Jigs/Drills", "Move down"),
+                    ("Link categories", d => list(d).SelectedItem = "Jigs/Drills", "Hide / show"), ("Link categories", null, "Close")))
+                    Desk.Button(f, "Categories").PerformClick();
+                Assert.Equal(new[] { "Websites", "Jigs/Drills" }, Local15.Options.Categories.Take(2));
+                Assert.Equal(new[] { "Jigs/Drills" }, Local15.Options.Hidden);
+                Assert.DoesNotContain("Drills", Desk.Get<FlowLayoutPanel>(f, "tiles").Controls.Cast<Control>().Select(c => c.Text));
+            }
+        }
+
+        [Fact]
+        public void ArrangeLinksReordersAndBreaksRows() {
+            Desk.Fresh();
+            DeskSnapshot s = Desk.Snapshot();
+            s.desk.shortcuts = s.desk.shortcuts.Concat(new[] { new DeskLink { name = "Wiki", category = "Websites", target = "https://wiki.example/" } }).ToArray();
+            using (FinderForm f = Desk.Open(s)) {
+                Desk.Get<Button>(f, "tabLinks").PerformClick();
+                using (Desk.Answer(("Arrange links", d => Desk.Find<ListBox>(d, l => true).SelectedIndex = 1, "Move up"),
+                    ("Arrange links", null, "Start new row"), ("Arrange links", null, "Save")))
+                    Desk.Button(f, "Arrange links").PerformClick();
+                List<LinkPlacement> plan = Local15.Options.LinkLayouts["CATEGORY:WEBSITES"];
+                Assert.Equal(new[] { "Wiki", "Intranet" }, plan.Select(p => p.Key.Split('\n')[0]));
+                Assert.True(plan[0].NewRow);
+                FlowLayoutPanel tiles = Desk.Get<FlowLayoutPanel>(f, "tiles");
+                Assert.Equal(new[] { "Wiki", "Intranet" }, tiles.Controls.OfType<FlowLayoutPanel>().SelectMany(r => r.Controls.Cast<Control>()).Select(c => c.Text));
+            }
+        }
+
+        [Fact]
+        public void NotesSaveTasksAndRaiseReminders() {
+            string dir = Desk.Fresh(), notes = Path.Combine(dir, "notes.xml");
+            File.WriteAllText(notes, new XElement("notes", new XElement("quick", ""), new XElement("task", new XAttribute("name", "Call supplier"),
+                new XAttribute("heading", ""), new XAttribute("priority", 5), new XAttribute("added", DateTime.UtcNow.ToString("o")),
+                new XAttribute("reminderMode", 1), new XAttribute("remind", DateTime.UtcNow.AddMinutes(-1).ToString("o")))).ToString());
+            using (Desk.Answer(("Task reminders", null, "OK")))
+            using (FinderForm f = Desk.Open()) {
+                Assert.True(Desk.Pump(() => File.ReadAllText(notes).Contains("ack=\"true\"")));
+                Desk.Get<Button>(f, "notesTab").PerformClick();
+                Desk.Get<TextBox>(f, "scratch").Text = "Order more bits";
+                using (Desk.Answer(("Add task", d => { Desk.Fields(d)[0].Text = "Check stock"; Desk.Find<NumericUpDown>(d, n => true).Value = 9; }, "Save")))
+                    Desk.Button(f, "Add task").PerformClick();
+                ListView tasks = Desk.Get<ListView>(f, "tasks");
+                Assert.Equal(new[] { "Check stock", "Call supplier" }, tasks.Items.Cast<ListViewItem>().Select(i => i.Text));
+                tasks.Items[1].Selected = true; Desk.Button(f, "Done").PerformClick();
+                Assert.True(Desk.Pump(() => File.ReadAllText(notes).Contains("Order more bits")));
+                XElement saved = XElement.Load(notes);
+                Assert.Equal(new[] { "Check stock" }, saved.Elements("task").Select(t => (string)t.Attribute("name")));
+            }
+        }
     }
 }

@@ -48,6 +48,9 @@ namespace MagicFinder.Tests {
         public static object Call(object target, string method, params object[] args) {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
         }
+        public static object Static(string method, params object[] args) {
+            return typeof(FinderForm).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
+        }
         public static T Find<T>(Control root, Func<T, bool> match) where T : Control {
             foreach (Control c in root.Controls) {
                 if (c is T t && match(t)) return t;
@@ -62,7 +65,7 @@ namespace MagicFinder.Tests {
         public static string Unc(string path) { return @"\\" + path.Replace('/', '\\').TrimStart('\\'); }
         /// <summary>
         /// Answers dialogs the program opens: each step waits for an open form whose title is
-        /// `title`, lets `act` fill it, then presses its button `press`.
+        /// `title`, lets `act` fill or check it, then presses its button `press`.
         /// </summary>
         public static System.Windows.Forms.Timer Answer(params (string title, Action<Form> act, string press)[] steps) {
             int next = 0;
@@ -71,8 +74,10 @@ namespace MagicFinder.Tests {
                 if (next >= steps.Length) { timer.Stop(); return; }
                 Form form = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Text == steps[next].title && x.Visible);
                 if (form == null) return;
-                var step = steps[next++];
-                step.act?.Invoke(form);
+                var step = steps[next];
+                // An act that throws is not ready yet (its assertions do not hold): it is tried again.
+                try { step.act?.Invoke(form); } catch (Exception) { return; }
+                next++;
                 // Queued, so the tick returns first: Mono fires no tick while one is still running,
                 // and the press may open the next dialog.
                 form.BeginInvoke((Action)(() => Button(form, step.press).PerformClick()));

@@ -206,5 +206,91 @@ namespace MagicFinder.Tests {
                 Assert.Equal(new[] { "Check stock" }, saved.Elements("task").Select(t => (string)t.Attribute("name")));
             }
         }
+
+        static string[] Rows(ListView list) { return list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray(); }
+        static ListViewItem Row(ListView list, string text) { return list.Items.Cast<ListViewItem>().First(i => i.Text == text); }
+
+        [Fact]
+        public void OrdersAddEditOrderRestoreDeleteOpenAndCopy() {
+            Desk.Fresh(); Local15.Options.Web = "Chrome";
+            using (FinderForm f = Desk.Open()) {
+                Desk.Get<Button>(f, "orderTab").PerformClick();
+                ListView orders = Desk.Get<ListView>(f, "orders");
+                Panel page = Desk.Get<Panel>(f, "ordersPage");
+                Func<bool> idle = () => !Desk.Get<bool>(f, "orderBusy");
+                Assert.True(Desk.Pump(idle));
+                using (Desk.Answer(("New item", d => { Control[] b = Desk.Fields(d); b[0].Text = "Acme"; b[1].Text = "Drill 6mm"; b[2].Text = "D-6"; b[4].Text = "3"; b[5].Text = "https://shop.example/d6"; }, "Save"))) {
+                    Desk.Button(page, "Add").PerformClick();
+                    Assert.True(Desk.Pump(() => Rows(orders).SequenceEqual(new[] { "Acme", "Drill 6mm" }) && idle())));
+                }
+                Assert.Equal(new[] { "Drill 6mm", "↗", "D-6", "", "3" }, Row(orders, "Drill 6mm").SubItems.Cast<ListViewItem.ListViewSubItem>().Take(5).Select(x => x.Text));
+                Assert.Equal(0, orders.Columns[6].Width);
+                Row(orders, "Drill 6mm").Selected = true;
+                using (Desk.Answer(("Edit item", d => Desk.Fields(d)[4].Text = "5", "Save"))) {
+                    Desk.Button(page, "Edit").PerformClick();
+                    Assert.True(Desk.Pump(() => orders.Items.Count == 2 && Row(orders, "Drill 6mm").SubItems[4].Text == "5" && idle()));
+                }
+                Desk.Call(f, "PrepareOrderCopy", Row(orders, "Drill 6mm").Tag, 2);
+                Desk.Get<ContextMenuStrip>(f, "orderCopyMenu").Items[0].PerformClick();
+                Assert.Equal("D-6", Clipboard.GetText());
+                string before = OpenLog();
+                Rectangle link = Row(orders, "Drill 6mm").SubItems[1].Bounds;
+                Desk.Call(f, "OrderClick", orders, new MouseEventArgs(MouseButtons.Left, 1, link.X + 5, link.Y + 5, 0));
+                Assert.True(Desk.Pump(() => OpenLog().Substring(before.Length).Contains("chrome.exe https://shop.example/d6"), 5000));
+                Row(orders, "Drill 6mm").Selected = true; Desk.Button(page, "Ordered").PerformClick();
+                Assert.True(Desk.Pump(() => orders.Items.Count == 0 && idle()));
+                CheckBox history = Desk.Get<CheckBox>(f, "history");
+                history.Checked = true;
+                Assert.True(Desk.Pump(() => Rows(orders).Contains("Drill 6mm") && idle()));
+                Assert.NotEqual("", Row(orders, "Drill 6mm").SubItems[7].Text);
+                Row(orders, "Drill 6mm").Selected = true; Desk.Button(page, "Restore").PerformClick();
+                Assert.True(Desk.Pump(() => orders.Items.Count == 0 && idle()));
+                history.Checked = false;
+                Assert.True(Desk.Pump(() => Rows(orders).Contains("Drill 6mm") && idle()));
+                Row(orders, "Drill 6mm").Selected = true;
+                using (Desk.Answer(("To Order", null, "Yes"))) {
+                    Desk.Button(page, "Delete").PerformClick();
+                    Assert.True(Desk.Pump(() => orders.Items.Count == 0 && idle()));
+                }
+            }
+        }
+
+        [Fact]
+        public void OrdersPageRefuseStaleEditsAndShareSuppliers() {
+            Desk.Fresh(); DeskSnapshot s = Desk.Snapshot();
+            Func<string, Dictionary<string, object>, Dictionary<string, object>> post = (op, v) => {
+                v["op"] = op; v["team"] = s.desk.team;
+                return Gate.J().Deserialize<Dictionary<string, object>>((string)Desk.Static("OrderRequest", v));
+            };
+            for (int i = 0; i < 26; i++) post("add", new Dictionary<string, object> { { "supplier", "Acme" }, { "item", "Part " + i }, { "quantity", "1" } });
+            using (FinderForm f = Desk.Open(s)) {
+                Desk.Get<Button>(f, "orderTab").PerformClick();
+                ListView orders = Desk.Get<ListView>(f, "orders");
+                Panel page = Desk.Get<Panel>(f, "ordersPage");
+                Func<bool> idle = () => !Desk.Get<bool>(f, "orderBusy");
+                Assert.True(Desk.Pump(idle));
+                Assert.True(Desk.Pump(() => orders.Items.Count == 26 && idle()));
+                Assert.False(Desk.Button(page, "Previous").Enabled);
+                Desk.Button(page, "Next").PerformClick();
+                Assert.True(Desk.Pump(() => Rows(orders).SequenceEqual(new[] { "Acme", "Part 25" }) && idle()));
+                Assert.False(Desk.Button(page, "Next").Enabled);
+                OrderItem item = (OrderItem)Row(orders, "Part 25").Tag;
+                post("edit", new Dictionary<string, object> { { "id", item.id }, { "version", item.version }, { "supplier", "Acme" }, { "item", "Part 25" }, { "quantity", "7" } });
+                Row(orders, "Part 25").Selected = true;
+                string message = null;
+                using (Desk.Answer(("Edit item", d => Desk.Fields(d)[4].Text = "2", "Save"), ("To Order", d => message = Desk.Get<string>(d, "msgbox_text"), "OK"))) {
+                    Desk.Button(page, "Edit").PerformClick();
+                    Assert.True(Desk.Pump(() => message != null && idle() && Row(orders, "Part 25").SubItems[4].Text == "7")));
+                }
+                Assert.Contains("changed by someone else", message);
+                string title = "Shared suppliers · " + s.desk.team;
+                using (Desk.Answer((title, d => Desk.Find<TextBox>(d, t => true).Text = "Bosch", "Add"),
+                    (title, d => Assert.Contains("Bosch", Desk.Find<ListBox>(d, l => true).Items.Cast<string>()), "Close"))) {
+                    Desk.Button(page, "Suppliers").PerformClick();
+                    Assert.True(Desk.Pump(() => idle() && Desk.Get<string[]>(f, "suppliers")?.Contains("Bosch") == true && Application.OpenForms.Count == 1));
+                }
+                Assert.Equal(new object[] { "Bosch" }, ((System.Collections.IEnumerable)post("suppliers", new Dictionary<string, object>())["items"]).Cast<object>());
+            }
+        }
     }
 }

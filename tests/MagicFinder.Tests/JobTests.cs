@@ -221,7 +221,7 @@ namespace MagicFinder.Tests {
                 Assert.True(Desk.Pump(idle));
                 using (Desk.Answer(("New item", d => { Control[] b = Desk.Fields(d); b[0].Text = "Acme"; b[1].Text = "Drill 6mm"; b[2].Text = "D-6"; b[4].Text = "3"; b[5].Text = "https://shop.example/d6"; }, "Save"))) {
                     Desk.Button(page, "Add").PerformClick();
-                    Assert.True(Desk.Pump(() => Rows(orders).SequenceEqual(new[] { "Acme", "Drill 6mm" }) && idle())));
+                    Assert.True(Desk.Pump(() => Rows(orders).SequenceEqual(new[] { "Acme", "Drill 6mm" }) && idle()));
                 }
                 Assert.Equal(new[] { "Drill 6mm", "↗", "D-6", "", "3" }, Row(orders, "Drill 6mm").SubItems.Cast<ListViewItem.ListViewSubItem>().Take(5).Select(x => x.Text));
                 Assert.Equal(0, orders.Columns[6].Width);
@@ -280,7 +280,7 @@ namespace MagicFinder.Tests {
                 string message = null;
                 using (Desk.Answer(("Edit item", d => Desk.Fields(d)[4].Text = "2", "Save"), ("To Order", d => message = Desk.Get<string>(d, "msgbox_text"), "OK"))) {
                     Desk.Button(page, "Edit").PerformClick();
-                    Assert.True(Desk.Pump(() => message != null && idle() && Row(orders, "Part 25").SubItems[4].Text == "7")));
+                    Assert.True(Desk.Pump(() => message != null && idle() && Row(orders, "Part 25").SubItems[4].Text == "7"));
                 }
                 Assert.Contains("changed by someone else", message);
                 string title = "Shared suppliers · " + s.desk.team;
@@ -290,6 +290,70 @@ namespace MagicFinder.Tests {
                     Assert.True(Desk.Pump(() => idle() && Desk.Get<string[]>(f, "suppliers")?.Contains("Bosch") == true && Application.OpenForms.Count == 1));
                 }
                 Assert.Equal(new object[] { "Bosch" }, ((System.Collections.IEnumerable)post("suppliers", new Dictionary<string, object>())["items"]).Cast<object>());
+            }
+        }
+
+        [Fact]
+        public void SettingsSaveThemeScopeAndStartTab() {
+            Desk.Fresh();
+            using (FinderForm f = Desk.Open()) {
+                using (Desk.Answer(("Settings", d => { Control[] b = Desk.Fields(d); b[0].Text = "Light"; ((ComboBox)b[1]).SelectedIndex = 1; b[2].Text = "To Order"; }, "Save")))
+                    Desk.Get<Button>(f, "settings").PerformClick();
+                Assert.Equal("Light", Preferences.Load("").Theme);
+                Assert.True(Preferences.Load("").SearchFullPath);
+                Assert.Equal(3, Local15.Options.StartTab);
+                Assert.Equal(ColorTranslator.FromHtml("#F0F2F5"), f.BackColor);
+            }
+        }
+
+        [Fact]
+        public void BackupsSaveToFileAndServerAndRestore() {
+            string dir = Desk.Fresh(), file = Path.Combine(dir, "mine.magicdesk"), links = Path.Combine(dir, "links.xml");
+            string saved = new XElement("links", new XElement("link", new XAttribute("category", ""), new XAttribute("name", "Drawings"), new XAttribute("target", @"\\srv\share\d"))).ToString();
+            File.WriteAllText(links, saved);
+            using (FinderForm f = Desk.Open()) {
+                using (Desk.Answer(("Settings", null, "Backups..."), ("Backups", null, "Save to file..."),
+                    ("Save As", d => Desk.Find<ComboBox>(d, c => c.Text.EndsWith(".magicdesk")).Text = file, "Save"), ("Backup", null, "OK"),
+                    ("Backups", null, "Save to server"), ("Backup", null, "Yes"), ("Backup", null, "OK"),
+                    ("Backups", d => Assert.DoesNotContain("not recorded", Desk.Find<Label>(d, l => l.Text.StartsWith("Last")).Text), "Close"), ("Settings", null, "Cancel")))
+                    Desk.Get<Button>(f, "settings").PerformClick();
+                File.WriteAllText(links, "<links />");
+                FinderForm.RestorePersonalData(FinderForm.ReadBackupFile(file));
+                Assert.Equal(saved, File.ReadAllText(links));
+                File.Delete(links);
+                FinderForm.RestorePersonalData((Dictionary<string, object>)Local15.Request("api/backup", new Dictionary<string, object> { { "op", "get" } })["files"]);
+                Assert.Equal(saved, File.ReadAllText(links));
+                Assert.Contains(Directory.GetDirectories(dir, "BeforeRestore-*"), d => File.ReadAllText(Path.Combine(d, "links.xml")) == "<links />");
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsSavesCompanyRootChecksLocationsAndSavesReport() {
+            string dir = Desk.Fresh(), report = Path.Combine(dir, "report.txt"), located = null;
+            File.WriteAllText(Path.Combine(dir, "db.txt"), "");
+            using (FinderForm f = Desk.Open(Desk.Snapshot(@"%CompanyRoot%\db.txt")))
+            using (Desk.Answer(("Magic Desk diagnostics", d => Desk.Find<TextBox>(d, t => !t.Multiline).Text = dir, "Save location"), ("Diagnostics", null, "OK"),
+                ("Magic Desk diagnostics", null, "Check locations"), ("Locations", d => located = Desk.Get<string>(d, "msgbox_text"), "OK"),
+                ("Magic Desk diagnostics", null, "Save report..."), ("Save As", d => Desk.Find<ComboBox>(d, c => c.Text.EndsWith(".txt")).Text = report, "Save"),
+                ("Magic Desk diagnostics", null, "Close"))) {
+                Desk.Call(f, "Diagnostics");
+                Assert.Equal(dir, Local15.Options.CompanyRoot);
+                Assert.StartsWith("Database: OK", located);
+                Assert.Contains("Projects: Unavailable", located);
+                Assert.Contains("status: active", File.ReadAllText(report));
+            }
+        }
+
+        [Fact]
+        public void RefreshAppliesTheServersRefusalAndActivityIsPinged() {
+            string dir = Desk.Fresh();
+            using (FinderForm f = Desk.Open()) {
+                Assert.True(Desk.Pump(() => File.Exists(Path.Combine(dir, "last-active.txt"))));
+                Desk.Call(f, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.R));
+                Assert.True(Desk.Pump(() => !Desk.Get<Button>(f, "tabSearch").Visible));
+                Assert.Equal(-1, Desk.Get<int>(f, "page"));
+                Assert.False(Desk.Get<TextBox>(f, "query").Visible);
+                Assert.Contains("Server status: rejected", Desk.Get<string>(f, "lastReport"));
             }
         }
     }

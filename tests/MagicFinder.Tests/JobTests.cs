@@ -323,7 +323,7 @@ namespace MagicFinder.Tests {
                 File.Delete(links);
                 FinderForm.RestorePersonalData((Dictionary<string, object>)Local15.Request("api/backup", new Dictionary<string, object> { { "op", "get" } })["files"]);
                 Assert.Equal(saved, File.ReadAllText(links));
-                Assert.Contains(Directory.GetDirectories(dir, "BeforeRestore-*"), d => File.ReadAllText(Path.Combine(d, "links.xml")) == "<links />");
+                Assert.Contains(Directory.GetFiles(dir, "links.xml", SearchOption.AllDirectories), p => p.Contains("BeforeRestore-") && File.ReadAllText(p) == "<links />");
             }
         }
 

@@ -95,6 +95,9 @@ namespace MagicFinder.Tests {
                 Assert.Equal(new[] { "*.txt", "*.pdf" }, Desk.Get<CheckedListBox>(f, "types").CheckedItems.Cast<string>());
                 Assert.False(Desk.Get<CheckBox>(f, "database").Checked);
                 Assert.True(Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked);
+                Desk.Get<CheckBox>(f, "database").Checked = true;
+                Assert.False(Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked);
+                Assert.True(Local15.Options.UseDatabase);
             }
         }
 
@@ -105,24 +108,24 @@ namespace MagicFinder.Tests {
             using (FinderForm f = Searched(dir, "part")) {
                 DataGridView grid = f.Grid;
                 var header = new DataGridViewCellMouseEventArgs(2, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
-                Desk.Call(f, "eu", grid, header);
+                Desk.Call(grid, "OnColumnHeaderMouseClick", header);
                 Assert.Equal(new[] { "part-1.ard", "part-2.mcam", "part-3.pdf" }, f.Rows.Select(r => r.Name));
-                Desk.Call(f, "eu", grid, header);
+                Desk.Call(grid, "OnColumnHeaderMouseClick", header);
                 Assert.Equal("part-3.pdf", f.Rows[0].Name);
                 Assert.IsType<Bitmap>(grid.Rows[1].Cells[1].Value);
                 var tip = (DataGridViewCellToolTipTextNeededEventArgs)typeof(DataGridViewCellToolTipTextNeededEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)[0].Invoke(new object[] { "", 1, 1 });
-                Desk.Call(f, "ew", grid, tip);
+                Desk.Call(grid, "OnCellToolTipTextNeeded", tip);
                 Assert.Equal("Mastercam", tip.ToolTipText);
                 string before = OpenLog();
                 foreach (int column in new[] { 0, 1 })
-                    Desk.Call(f, "ex", grid, new DataGridViewCellMouseEventArgs(column, 0, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+                    Desk.Call(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column, 0, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
                 Assert.True(Desk.Pump(() => OpenLog().Substring(before.Length).Contains("chrome.exe"), 5000), OpenLog());
                 Assert.Contains("explorer.exe /select,", OpenLog().Substring(before.Length));
                 Assert.Contains("part-3.pdf", OpenLog().Substring(before.Length));
                 grid.ClearSelection(); grid.Rows[0].Selected = true; grid.Rows[1].Selected = true;
                 Desk.Get<ContextMenuStrip>(f, "menu").Items[1].PerformClick();
                 Assert.Equal(f.Rows[0].Path + Environment.NewLine + f.Rows[1].Path, Clipboard.GetText());
-                Desk.Call(f, "fd", grid, new KeyEventArgs(Keys.Control | Keys.C));
+                Desk.Call(grid, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
                 Assert.Equal("Files copied to clipboard.", Status(f));
             }
         }
@@ -230,12 +233,13 @@ namespace MagicFinder.Tests {
                     Desk.Button(page, "Edit").PerformClick();
                     Assert.True(Desk.Pump(() => orders.Items.Count == 2 && Row(orders, "Drill 6mm").SubItems[4].Text == "5" && idle()));
                 }
-                Desk.Call(f, "PrepareOrderCopy", Row(orders, "Drill 6mm").Tag, 2);
+                Rectangle part = Row(orders, "Drill 6mm").SubItems[2].Bounds;
+                Desk.Call(orders, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, part.X + 5, part.Y + 5, 0));
                 Desk.Get<ContextMenuStrip>(f, "orderCopyMenu").Items[0].PerformClick();
                 Assert.Equal("D-6", Clipboard.GetText());
                 string before = OpenLog();
                 Rectangle link = Row(orders, "Drill 6mm").SubItems[1].Bounds;
-                Desk.Call(f, "OrderClick", orders, new MouseEventArgs(MouseButtons.Left, 1, link.X + 5, link.Y + 5, 0));
+                Desk.Call(orders, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, link.X + 5, link.Y + 5, 0));
                 Assert.True(Desk.Pump(() => OpenLog().Substring(before.Length).Contains("chrome.exe https://shop.example/d6"), 5000));
                 Row(orders, "Drill 6mm").Selected = true; Desk.Button(page, "Ordered").PerformClick();
                 Assert.True(Desk.Pump(() => orders.Items.Count == 0 && idle()));

@@ -1,7 +1,7 @@
 #!/bin/bash
 # Stand-in setup (as root, idempotent): points license-service.example at this machine, makes a
-# certificate for it and has the system and Mono trust it, builds the kernel32 stand-in and adds the
-# Windows time-zone id "GMT Standard Time".
+# certificate for it and has the system and Mono trust it, builds the kernel32 stand-in, adds the
+# Windows time-zone id "GMT Standard Time" and registers the chrome.exe stand-in.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 state=/usr/local/share/magicdesk-stub

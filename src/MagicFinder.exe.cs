@@ -142,10 +142,10 @@ namespace MagicFinder
             timer.Interval = 100;
             images["folder"] = FolderIcon();
 
-            Text = "Magic Desk"; ClientSize = new Size(1100, 680); MinimumSize = new Size(900, 560); StartPosition = FormStartPosition.CenterScreen;
+            Text = "Magic Desk"; ClientSize = new Size(1100, 680); MinimumSize = new Size(900, 560);
             title.Text = "Magic Desk"; title.SetBounds(76, 24, 210, 36); title.Font = new Font("Segoe UI", 16, FontStyle.Bold);
             tabSearch.Text = "Search"; tabLinks.Text = "Links";
-            settings.SetBounds(1038, 23, 38, 38); settings.Anchor = AnchorStyles.Top | AnchorStyles.Right; settings.AccessibleName = "Settings";
+            settings.SetBounds(1038, 23, 38, 38); settings.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             query.SetBounds(24, 84, 650, 30); query.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; query.Font = new Font("Segoe UI", 11);
             typesButton.SetBounds(686, 82, 220, 34); typesButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             search.Text = "Search"; search.SetBounds(916, 82, 160, 34); search.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -153,7 +153,7 @@ namespace MagicFinder
             sourcePanel.SetBounds(24, 126, 1052, 84); sourcePanel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; sourcePanel.AutoScroll = true;
             Grid.SetBounds(24, 220, 1052, 414); Grid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             Grid.VirtualMode = true; Grid.ReadOnly = true; Grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; Grid.MultiSelect = true;
-            Grid.AllowUserToAddRows = Grid.AllowUserToDeleteRows = Grid.AllowUserToResizeRows = false; Grid.RowHeadersVisible = false; Grid.BorderStyle = BorderStyle.None;
+            Grid.AllowUserToAddRows = Grid.AllowUserToDeleteRows = Grid.AllowUserToResizeRows = false; Grid.RowHeadersVisible = false;
             Grid.Columns.Add(new DataGridViewImageColumn { HeaderText = "", Width = 40 });
             Grid.Columns.Add(new DataGridViewImageColumn { HeaderText = "Type", Width = 70, SortMode = DataGridViewColumnSortMode.Programmatic });
             Grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Name", Width = 320, SortMode = DataGridViewColumnSortMode.Programmatic });

@@ -41,7 +41,6 @@ namespace MagicFinder.Tests {
             while (!until()) { if (DateTime.UtcNow > end) return false; Application.DoEvents(); Thread.Sleep(10); }
             return true;
         }
-        public static void Settle(int ms = 300) { Pump(() => false, ms); }
         public static T Get<T>(object target, string field) {
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
         }

@@ -98,7 +98,7 @@ string title="Add category";string[] fields={"Category"};var r=EditFields(title,
 string p;try{p=Path.Combine(DeskFiles.Root,"categories.xml");if(File.Exists(p))extraCategories=XElement.Load(p).Elements("name").Select(x=>x.Value).ToList();}catch{status.Text="Categories could not be loaded.";}InitNotes();InitOrders();
 FormClosed+=(s,e)=>{autosave.Dispose();poll.Dispose();};}
 }
-void SelectPage(int n){if(!Allowed(n))return;page=n;foreach(var c in searchControls)c.Visible=n==0;linksPage.Visible=n==1;notesPage.Visible=n==2;ordersPage.Visible=n==3;AcceptButton=n==0?search:null;int i=0;foreach(var t in new[]{tabSearch,tabLinks,notesTab,orderTab}){t.Enabled=true;t.Font=new Font("Segoe UI",10,i++==n?FontStyle.Bold:FontStyle.Regular);}
+void SelectPage(int n){if(!Allowed(n))return;page=n;foreach(var c in searchControls)c.Visible=n==0;linksPage.Visible=n==1;notesPage.Visible=n==2;ordersPage.Visible=n==3;AcceptButton=n==0?search:null;int i=0;foreach(var t in new[]{tabSearch,tabLinks,notesTab,orderTab}){t.Enabled=true;t.Font=i++==n?sourceBold:sourceRegular;}
 if(n==3)ReadOrders();}
 /// <summary>
 /// Allowed tabs are packed left to right from 310 in steps of 116. If links is not allowed, notes

@@ -173,7 +173,7 @@ namespace MagicFinder {
                     MessageBox.Show(f, string.Join("\r\n\r\n", items), "Locations"); }, 140));
                 bar.Controls.Add(Btn("Save report...", delegate {
                     using (SaveFileDialog d = new SaveFileDialog { FileName = "MagicDesk-diagnostics.txt", Filter = "Text file|*.txt" })
-                        if (d.ShowDialog(f) == DialogResult.OK) try { File.WriteAllText(d.FileName, report.Text); } catch (IOException e) { MessageBox.Show(f, e.Message); }
+                        if (d.ShowDialog(f) == DialogResult.OK) try { File.WriteAllText(d.FileName, report.Text); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { MessageBox.Show(f, e.Message); }
                 }, 130));
                 bar.Controls.Add(Btn("Close", delegate { f.Close(); }, 110));
                 ApplyTheme(f); f.ShowDialog(this);

@@ -333,18 +333,22 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void DiagnosticsSavesCompanyRootChecksLocationsAndSavesReport() {
-            string dir = Desk.Fresh(), report = Path.Combine(dir, "report.txt"), located = null;
+            string dir = Desk.Fresh(), report = Path.Combine(dir, "report.txt"), located = null, denied, refused = null;
             File.WriteAllText(Path.Combine(dir, "db.txt"), "");
+            // A folder under a report's name: writing there is refused with UnauthorizedAccessException.
+            Directory.CreateDirectory(denied = Path.Combine(dir, "denied.txt"));
             using (FinderForm f = Desk.Open(Desk.Snapshot(@"%CompanyRoot%\db.txt")))
             using (Desk.Answer(("Magic Desk diagnostics", d => Desk.Find<TextBox>(d, t => !t.Multiline).Text = dir, "Save location"), ("Diagnostics", null, "OK"),
                 ("Magic Desk diagnostics", null, "Check locations"), ("Locations", d => located = Desk.Get<string>(d, "msgbox_text"), "OK"),
                 ("Magic Desk diagnostics", null, "Save report..."), ("Save As", d => Desk.Find<ComboBox>(d, c => c.Text.EndsWith(".txt")).Text = report, "Save"),
-                ("Magic Desk diagnostics", null, "Close"))) {
+                ("Magic Desk diagnostics", null, "Save report..."), ("Save As", d => Desk.Find<ComboBox>(d, c => c.Text.EndsWith(".txt")).Text = denied, "Save"),
+                ("", d => refused = Desk.Get<string>(d, "msgbox_text"), "OK"), ("Magic Desk diagnostics", null, "Close"))) {
                 Desk.Call(f, "Diagnostics");
                 Assert.Equal(dir, Local15.Options.CompanyRoot);
                 Assert.StartsWith("Database: OK", located);
                 Assert.Contains("Projects: Unavailable", located);
                 Assert.Contains("status: active", File.ReadAllText(report));
+                Assert.Contains("denied", refused);
             }
         }
 

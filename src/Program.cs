@@ -1,346 +1,217 @@
 using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Windows.Forms;
 using System.IO;
-using System.Drawing;
+using System.Text;
+using System.Threading;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.Security.Principal;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
+using Microsoft.Win32;
+using System.Security;
 using System.Linq;
-using System.Xml.Linq;
 
 namespace MagicFinder {
-    public partial class FinderForm : Form {
-        void AddLinkTile(FlowLayoutPanel flow, DeskLink item) {
-            Button button = Btn(item.name, delegate { LinkAction("Open", item); }, 150);
-            button.Height = 30; button.Font = linkTileFont; button.AutoEllipsis = true;
-            linkTip.SetToolTip(button, item.name + Environment.NewLine + item.target);
-            flow.Controls.Add(button);
-            ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add(Favorite(item) ? "Unpin from Favorites" : "Pin to Favorites", null, delegate { ToggleFavorite(item); });
-            menu.Items.Add("Copy link", null, delegate {
-                try { Clipboard.SetText(Local15.Resolve(item.target)); }
-                catch (Exception ex) { MessageBox.Show(this, ex.Message); }
-            });
-            ToolStripItem copy = null;
-            if (DeskFiles.ValidPath(item.target)) {
-                copy = menu.Items.Add("Copy file", null, delegate {
-                    try { Clipboard.SetDataObject(FileData(new[] { Local15.Resolve(item.target) }), true); }
-                    catch (Exception ex) { MessageBox.Show(this, ex.Message); }
-                });
+    public static class Program {
+        [STAThread]
+        public static void Main(string[] args) {
+            // Holding Shift and Ctrl together at launch, or passing --diagnostics, opens only the
+            // licence test window. It skips the single-instance mutex and never reaches the main
+            // window.
+            if (args.Any(a => a.Equals("--diagnostics", StringComparison.OrdinalIgnoreCase)) || ((Control.ModifierKeys & (Keys.Shift | Keys.Control)) == (Keys.Shift | Keys.Control))) {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                StartupDiagnostics.Show();
+                return;
             }
-            // Recomputed on every opening because the target file can appear or vanish after the
-            // tile is built.
-            menu.Opening += delegate { if (copy != null) copy.Enabled = File.Exists(Local15.Resolve(item.target)); };
-            if (personal.Contains(item)) {
-                menu.Items.Add("Edit", null, delegate { LinkAction("Edit", item); });
-                menu.Items.Add("Remove", null, delegate { LinkAction("Remove", item); });
-            }
-            button.ContextMenuStrip = menu;
-            // The context menu is not disposed with the button, so it is tied to the button's
-            // disposal here.
-            button.Disposed += delegate { menu.Dispose(); };
-        }
-
-        void ReloadLinks() {
-            // The panel can already be disposed while the form is closing.
-            if (tiles.IsDisposed) return;
-            tiles.SuspendLayout();
-            try {
-                while (tiles.Controls.Count > 0) tiles.Controls[0].Dispose();
-                DeskLink[] all = AllLinks().ToArray();
-                // Favorites follow their order in the saved Favorites list.
-                DeskLink[] favoriteLinks = all.Where(Favorite).OrderBy(l => Local15.Options.Favorites.IndexOf(FavoriteKey(l))).ToArray();
-                if (favoriteLinks.Length > 0) {
-                    tiles.Controls.Add(new Label { Text = "Favorites", AutoSize = true, Font = categoryHeadingFont,
-                        Margin = new Padding(5, 12, 4, 5) });
-                    RenderLinkRows("favorites", favoriteLinks, 4);
-                }
-                string[] cats = Categories().Where(CategoryVisible).ToArray();
-                // Top-level names are grouped case-insensitively.
-                foreach (string top in cats.Select(c => c.Split('/')[0]).Distinct(StringComparer.OrdinalIgnoreCase)) {
-                    tiles.Controls.Add(new Label { Text = top, AutoSize = true, Font = categoryHeadingFont, Margin = new Padding(5, 14, 4, 5) });
-                    // Matching on "top/" keeps a category such as "Salesforce" out of the "Sales"
-                    // group.
-                    foreach (string cat in cats.Where(c => c.Equals(top, StringComparison.OrdinalIgnoreCase) ||
-                        c.StartsWith(top + "/", StringComparison.OrdinalIgnoreCase))) {
-                        if (cat.Contains("/"))
-                            tiles.Controls.Add(new Label { Text = cat.Substring(cat.IndexOf('/') + 1), AutoSize = true,
-                                Font = subcategoryFont, Margin = new Padding(16, 8, 4, 3) });
-                        RenderLinkRows("category:" + cat, all.Where(x => Group(x).Equals(cat, StringComparison.OrdinalIgnoreCase)),
-                            cat.Contains("/") ? 16 : 4);
-                    }
-                }
-            } finally { tiles.ResumeLayout(); }
-            ApplyTheme(linksPage);
-        }
-
-        Dictionary<string, object> BackupFiles() {
-            // Notes and layouts are flushed first so the files read below are current. A failed
-            // note save aborts the backup.
-            if (!SaveNotes()) throw new IOException("Could not save notes.");
-            SaveLayout(tasks, "tasks"); SaveOrderLayout();
-            Dictionary<string, object> files = new Dictionary<string, object>();
-            foreach (string name in BackupNames) {
-                string path = Path.Combine(DeskFiles.Root, name);
-                if (File.Exists(path)) files[name] = File.ReadAllText(path);
-            }
-            // A serialize/deserialize round trip makes a separate copy, so blanking CompanyRoot
-            // does not change the live options.
-            Options15 options = Gate.J().Deserialize<Options15>(Gate.J().Serialize(Local15.Options));
-            options.CompanyRoot = "";
-            files["ui.json"] = Gate.J().Serialize(options);
-            // The limit counts UTF-8 bytes of the whole serialized dictionary, not the file count.
-            if (System.Text.Encoding.UTF8.GetByteCount(Gate.J().Serialize(files)) > 400000)
-                throw new IOException("Backup exceeds 400 KB. Reduce personal notes or links.");
-            return files;
-        }
-
-        internal static void RestorePersonalData(Dictionary<string, object> data) {
-            // Validate before anything is copied or overwritten.
-            ValidateBackup(data);
-            // Milliseconds in the folder name give each restore its own safety folder, so the
-            // copies below never collide with an earlier one.
-            string before = Path.Combine(DeskFiles.Root, "BeforeRestore-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
-            Directory.CreateDirectory(before);
-            foreach (string name in BackupNames) {
-                string path = Path.Combine(DeskFiles.Root, name);
-                if (File.Exists(path)) File.Copy(path, Path.Combine(before, name));
-            }
-            try {
-                foreach (string name in BackupNames) {
-                    if (data.ContainsKey(name))
-                        DeskFiles.Store(name, System.Text.Encoding.UTF8.GetBytes((string)data[name]));
-                    else {
-                        string path = Path.Combine(DeskFiles.Root, name);
-                        // A file absent from the backup is deleted, so the result matches the
-                        // backup exactly.
-                        if (File.Exists(path)) File.Delete(path);
-                    }
-                }
-            } catch {
-                foreach (string name in BackupNames) {
-                    string path = Path.Combine(before, name);
-                    if (File.Exists(path)) DeskFiles.Store(name, File.ReadAllBytes(path));
-                    else { string current = Path.Combine(DeskFiles.Root, name); if (File.Exists(current)) File.Delete(current); }
-                }
-                throw;
-            }
-        }
-
-        void RestoreFiles(Dictionary<string, object> data) {
-            RestorePersonalData(data);
-            noteDirty = false; layoutLoading = true;
-            MessageBox.Show(this, "Restore complete. Start Magic Desk again.", "Restore");
-            Application.Exit();
-        }
-
-        /// <summary>
-        /// DTDs are prohibited, external resolution is off, and input is capped at 1 MiB
-        /// characters.
-        /// </summary>
-        internal static XElement ParseBackupXml(string text) {
-            using (var reader = System.Xml.XmlReader.Create(new StringReader(text),
-                new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1048576 }))
-                return XElement.Load(reader);
-        }
-
-        internal static void WriteBackupFile(string path, Dictionary<string, object> files) {
-            ValidateBackup(new Dictionary<string, object>(files));
-            BackupEnvelope envelope = new BackupEnvelope {
-                version = 1, createdUtc = DateTime.UtcNow.ToString("o"), files = files
-            };
-            // Write to a uniquely named temp file beside the target, then swap it in, so an
-            // existing backup is never left half-written.
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try {
-                // UTF-8 without a byte order mark.
-                File.WriteAllText(temp, Gate.J().Serialize(envelope), new System.Text.UTF8Encoding(false));
-                if (File.Exists(path)) File.Replace(temp, path, null);
-                else File.Move(temp, path);
-            } finally { if (File.Exists(temp)) File.Delete(temp); }
-        }
-
-        internal static Dictionary<string, object> ReadBackupFile(string path) {
-            // Size is checked before the file is read into memory. Limit is 1 MiB.
-            if (new FileInfo(path).Length > 1048576) throw new IOException("Backup file is too large.");
-            BackupEnvelope envelope = Gate.J().Deserialize<BackupEnvelope>(File.ReadAllText(path));
-            // Only envelope version 1 is accepted.
-            if (envelope == null || envelope.version != 1 || envelope.files == null)
-                throw new IOException("Unsupported backup format.");
-            ValidateBackup(envelope.files);
-            return envelope.files;
-        }
-
-        Dictionary<string, string> BackupDates() {
-            // A missing, unreadable or null-deserializing file yields an empty record instead of
-            // an error.
-            try { return Gate.J().Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(DeskFiles.Root, "backup-dates.json"))) ?? new Dictionary<string, string>(); }
-            catch { return new Dictionary<string, string>(); }
-        }
-
-        void RecordBackup(string kind) {
-            Dictionary<string, string> dates = BackupDates();
-            dates[kind] = DateTime.UtcNow.ToString("o");
-            DeskFiles.Store("backup-dates.json", System.Text.Encoding.UTF8.GetBytes(Gate.J().Serialize(dates)));
-        }
-
-        string BackupDateText() {
-            Dictionary<string, string> dates = BackupDates();
-            return string.Join(Environment.NewLine,
-                new[] { "local", "server" }.Select(k => {
-                    DateTime time;
-                    string value;
-                    // RoundtripKind keeps the UTC marker from the stored "o" value, so ToLocalTime
-                    // converts correctly. Missing or unparsable entries show "not recorded".
-                    return "Last successful " + k + " backup: " + (dates.TryGetValue(k, out value) &&
-                    DateTime.TryParse(value, null, DateTimeStyles.RoundtripKind, out time) ? time.ToLocalTime().ToString("g") : "not recorded on this PC");
-                }));
-        }
-
-        void ShowBackups() {
-            using (Form dialog = new Form { Text = "Backups", ClientSize = new Size(650, 255),
-                StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
-                MaximizeBox = false, MinimizeBox = false }) {
-                Label info = new Label { Left = 16, Top = 15, Width = 610, Height = 65, Text = BackupDateText() };
-                dialog.Controls.Add(info);
-                dialog.Controls.Add(new Label { Left = 16, Top = 85, Width = 610, Height = 62,
-                    Text = "Settings, personal links, favorites, notes and reminders.\r\nActivation and company configuration are not included. Local backup files contain readable personal data." });
-                FlowLayoutPanel a = Bar(dialog); a.Height = 96;
-                a.Controls.Add(Btn("Save to file...", delegate { LocalBackup(false); info.Text = BackupDateText(); }, 140));
-                a.Controls.Add(Btn("Restore from file...", delegate { LocalBackup(true); }, 155));
-                a.Controls.Add(Btn("Save to server", delegate { Backup(false); }, 140));
-                a.Controls.Add(Btn("Restore from server", delegate { Backup(true); }, 165));
-                a.Controls.Add(Btn("Close", delegate { dialog.Close(); }, 110));
-                // Refreshes the dates twice a second while the dialog is open, so records written
-                // by any of the buttons show up. The timer is disposed when the dialog closes.
-                using (Timer timer = new Timer { Interval = 500 }) {
-                    timer.Tick += delegate { info.Text = BackupDateText(); };
-                    timer.Start(); ApplyTheme(dialog); dialog.ShowDialog(this);
-                }
-            }
-        }
-
-        void LocalBackup(bool restore) {
-            // Blocks a second backup or restore while one is running. The finally block clears the
-            // flag even on an early return.
-            if (backupBusy) return;
-            backupBusy = true;
-            try {
-                if (!restore) using (SaveFileDialog dialog = new SaveFileDialog {
-                    Filter = "Magic Desk backup (*.magicdesk)|*.magicdesk",
-                    FileName = "MagicDesk-backup-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".magicdesk", OverwritePrompt = true }) {
-                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                    WriteBackupFile(dialog.FileName, BackupFiles());
-                    RecordBackup("local");
-                    MessageBox.Show(this, "Backup saved.", "Backup");
-                } else using (OpenFileDialog dialog = new OpenFileDialog { Filter = "Magic Desk backup (*.magicdesk)|*.magicdesk" }) {
-                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                    // The file is read and validated before asking, so a bad file reports its
-                    // error without the prompt.
-                    Dictionary<string, object> data = ReadBackupFile(dialog.FileName);
-                    if (MessageBox.Show(this, "Replace personal data with this backup? A safety copy will be made. Magic Desk will close afterwards.",
-                        "Restore", MessageBoxButtons.YesNo) == DialogResult.Yes) RestoreFiles(data);
-                }
-            } catch (Exception ex) { MessageBox.Show(this, ex.Message, restore ? "Restore" : "Backup"); } finally { backupBusy = false; }
-        }
-
-        /// <summary>
-        /// A missing or unparsable attribute gives null. Parsed values are always returned in UTC.
-        /// </summary>
-        internal static DateTime? TaskTime(XElement t, string attr) {
-            DateTime when;
-            return DateTime.TryParse((string)t.Attribute(attr), CultureInfo.InvariantCulture,
-                DateTimeStyles.RoundtripKind, out when) ? when.ToUniversalTime() : (DateTime?)null;
-        }
-        static string TaskDueText(XElement t) {
-            DateTime? due = TaskTime(t, "due");
-            return due == null ? "" : due.Value.ToLocalTime().ToString("g");
-        }
-        internal static bool ReminderDue(XElement t, DateTime now) {
-            DateTime? r = TaskTime(t, "remind");
-            // Compared in UTC. An "ack" of "true" silences the reminder.
-            return r != null && r.Value <= now.ToUniversalTime() && (string)t.Attribute("ack") != "true";
-        }
-
-        void TaskEdit(bool edit) {
-            XElement old = edit ? SelectedTask() : null;
-            if (edit && old == null) return;
-            using (Form d = new Form { Text = edit ? "Edit task" : "Add task", ClientSize = new Size(600, 480),
-                StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
-                MaximizeBox = false, MinimizeBox = false }) {
-                TextBox name = new TextBox { Text = old == null ? "" : (string)old.Attribute("name"), MaxLength = 160 };
-                TextBox heading = new TextBox { Text = old == null ? "" : (string)old.Attribute("heading"), MaxLength = 200 };
-                NumericUpDown priority = new NumericUpDown { Minimum = 1, Maximum = 10,
-                    Value = old == null ? 5 : (int)old.Attribute("priority") };
-                TextBox desc = new TextBox { Text = old == null ? "" : old.Value, Multiline = true,
-                    ScrollBars = ScrollBars.Vertical, MaxLength = 20000 };
-                int y = 15;
-                foreach (var item in new[] { new { N = "Name", C = (Control)name }, new { N = "Heading", C = (Control)heading },
-                    new { N = "Priority (10 = highest)", C = (Control)priority } }) {
-                    d.Controls.Add(new Label { Text = item.N, Left = 14, Top = y + 4, Width = 170 });
-                    item.C.SetBounds(190, y, 390, 27); d.Controls.Add(item.C); y += 40;
-                }
-                DateTimePicker due = new DateTimePicker { Format = DateTimePickerFormat.Custom,
-                    CustomFormat = "dd/MM/yyyy HH:mm", ShowCheckBox = true, Checked = false };
-                DateTime? oldDue = old == null ? (DateTime?)null : TaskTime(old, "due");
-                // Without a stored due date, the picker starts one hour ahead but unchecked.
-                due.Value = oldDue == null ? DateTime.Now.AddHours(1) : oldDue.Value.ToLocalTime();
-                due.Checked = oldDue != null; due.SetBounds(190, 140, 250, 28);
-                d.Controls.Add(new Label { Text = "Due (local time)", Left = 14, Top = 144, Width = 170 });
-                d.Controls.Add(due);
-                ComboBox reminder = Choice(new[] { "No reminder", "At due time", "1 hour before", "1 day before" }, "No reminder");
-                int remindermode;
-                // Only stored modes 0 to 3 are applied. Anything else leaves "No reminder".
-                if (old != null && int.TryParse((string)old.Attribute("reminderMode"), out remindermode) && remindermode >= 0 && remindermode < 4)
-                    reminder.SelectedIndex = remindermode;
-                reminder.SetBounds(190, 181, 250, 28);
-                d.Controls.Add(new Label { Text = "Remind me", Left = 14, Top = 185, Width = 170 });
-                d.Controls.Add(reminder);
-                d.Controls.Add(new Label { Text = "Description", Left = 14, Top = 228, Width = 150 });
-                desc.SetBounds(14, 253, 566, 155); d.Controls.Add(desc);
-                FlowLayoutPanel a = Bar(d);
-                a.Controls.Add(Btn("Save", delegate {
-                    if (string.IsNullOrWhiteSpace(name.Text)) { MessageBox.Show(d, "Enter a name."); return; }
-                    // Every reminder mode is computed from the due time, so a reminder needs one.
-                    if (reminder.SelectedIndex > 0 && !due.Checked) { MessageBox.Show(d, "Select a due date for this reminder."); return; }
-                    DateTime? dueUtc = null;
-                    if (due.Checked) {
-                        // The picker value is marked Unspecified so ConvertTimeToUtc reads it as
-                        // local time. Times skipped by a clock change are rejected first, because
-                        // converting them would fail.
-                        DateTime localDue = DateTime.SpecifyKind(due.Value, DateTimeKind.Unspecified);
-                        if (TimeZoneInfo.Local.IsInvalidTime(localDue)) {
-                            MessageBox.Show(d, "This time does not exist due to a clock change. Choose another time."); return; }
-                        dueUtc = TimeZoneInfo.ConvertTimeToUtc(localDue);
-                    }
-                    XElement item = new XElement("task", new XAttribute("name", name.Text.Trim()),
-                        new XAttribute("heading", heading.Text.Trim()), new XAttribute("priority", priority.Value),
-                        new XAttribute("added", old == null ? DateTime.UtcNow.ToString("o") : (string)old.Attribute("added")),
-                        new XAttribute("reminderMode", reminder.SelectedIndex), desc.Text);
-                    if (dueUtc != null) item.SetAttributeValue("due", dueUtc.Value.ToString("o"));
-                    if (reminder.SelectedIndex > 0 && dueUtc != null) {
-                        // Mode 1 reminds at the due time, mode 2 one hour before, mode 3 one day
-                        // before. A due time of 14:00 UTC with mode 3 gives 14:00 UTC the previous
-                        // day.
-                        DateTime remind = dueUtc.Value.AddHours(reminder.SelectedIndex == 2 ? -1 : reminder.SelectedIndex == 3 ? -24 : 0);
-                        item.SetAttributeValue("remind", remind.ToString("o"));
-                        // When an edit keeps the same due time and reminder mode, the old remind
-                        // time and acknowledgement carry over, so a reminder already dismissed
-                        // does not fire again. Any change to either produces a fresh,
-                        // unacknowledged reminder.
-                        if (old != null && oldDue == dueUtc && (string)old.Attribute("reminderMode") == reminder.SelectedIndex.ToString()) {
-                            item.SetAttributeValue("remind", (string)old.Attribute("remind")); item.SetAttributeValue("ack", (string)old.Attribute("ack"));
-                        }
-                    }
-                    // Capture the position before removal so an edited task keeps its place and a
-                    // new one goes to the end.
-                    int index = old == null ? todos.Count : todos.IndexOf(old);
-                    if (old != null) todos.Remove(old); todos.Insert(index, item); noteDirty = true;
-                    // If saving fails, undo the list change so memory matches what is on disk.
-                    if (!SaveNotes()) { todos.Remove(item); if (old != null) todos.Insert(index, old); return; }
-                    ListTasks(); d.Close(); }, 110));
-                a.Controls.Add(Btn("Cancel", delegate { d.Close(); }, 110));
-                ApplyTheme(d); d.ShowDialog(this);
+            bool created;
+            // The mutex name includes the user's SID under Local\, so each user in each session
+            // gets one instance. A second launch exits silently.
+            using (Mutex m = new Mutex(true, "Local\\MagicDesk14-" + WindowsIdentity.GetCurrent().User.Value, out created)) {
+                if (!created) return;
+                DiagnosticLog.Start(null);
+                try {
+                    Local15.Prepare(null);
+                    if (!Gate.Start()) return;
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                    using (FinderForm f = new FinderForm(AppDomain.CurrentDomain.BaseDirectory)) Application.Run(f);
+                } catch (Exception e) { DiagnosticLog.Error("startup", e); StartupDiagnostics.Save("Startup: " + StartupDiagnostics.Describe(e)); }
             }
         }
     }
+
+    public class DeskLink { public string name { get; set; } public string category { get; set; } public string target { get; set; } public override string ToString() { return name; } }
+    public class DeskFolder { public string name { get; set; } public string pathTemplate { get; set; } }
+    public class DeskCategory { public string name { get; set; } public bool enabled { get; set; } }
+    public class DeskConfig { public DeskCategory[] categories { get; set; } public int schema { get; set; } public bool notes { get; set; } public bool order { get; set; } public bool history { get; set; } public string team { get; set; } public bool search { get; set; } public bool links { get; set; } public string database { get; set; } public DeskLink[] shortcuts { get; set; } }
+    public class DeskSnapshot { public Ticket lease { get; set; } public DeskConfig desk { get; set; } public DeskFolder[] folders { get; set; } public string installationId { get; set; } public int configVersion { get; set; } public string status { get; set; } }
+    /// <summary>
+    /// The data goes to a unique temp file and is then swapped in, so the target is never left
+    /// half-written. The finally block removes the temp file if the replace or move failed.
+    /// </summary>
+    public static class DeskFiles { public static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MagicDesk"); public static void Store(string name, byte[] data) { Directory.CreateDirectory(Root); string d = Path.Combine(Root, name), t = d + "." + Guid.NewGuid().ToString("N"); try { File.WriteAllBytes(t, data); if (File.Exists(d)) File.Replace(t, d, null); else File.Move(t, d); } finally { if (File.Exists(t)) File.Delete(t); } }
+        /// <summary>
+        /// A target is either an absolute http or https URL with a host, or a path that passes
+        /// ValidPath.
+        /// </summary>
+        public static bool Target(string t) { if (string.IsNullOrWhiteSpace(t) || t.Length > 2048 || t.Any(char.IsControl)) return false; Uri u; if (Uri.TryCreate(t, UriKind.Absolute, out u) && (u.Scheme == "http" || u.Scheme == "https")) return u.Host.Length > 0; return ValidPath(t); }
+        /// <summary>
+        /// Only a drive root, a \\server\share prefix, or one of the three placeholders followed by
+        /// a separator is accepted. Device-namespace prefixes and quotes are rejected.
+        /// </summary>
+        public static bool ValidPath(string t) { return t != null && t.Length <= 2048 && !t.Any(char.IsControl) && !t.StartsWith("\\\\.\\") && !t.StartsWith("\\\\?\\") && !t.Contains("\"") && Regex.IsMatch(t, @"^(?:[A-Za-z]:[\\/]|\\\\[^\\/]+\\[^\\/]+|%(?:USERPROFILE|OneDriveCommercial|CompanyRoot)%[\\/])", RegexOptions.IgnoreCase); } }
+    public class OrderItem { public string id, team, supplier, item, quantity, description, created_by, created_at, done_by, done_at, link, part_no; public int version; }
+    public class OrderPage { public OrderItem[] items; public bool more; }
+    public class Ticket { public string payload { get; set; } public string signature { get; set; } }
+    public class Claim { public string app { get; set; } public long issued { get; set; } public long expires { get; set; } public DeskSnapshot state { get; set; } }
+    public static class Gate {
+        public static readonly bool Required = true;
+        public static DeskSnapshot Initial;
+        public static DateTime Issued;
+        public static string Last = "";
+        internal static DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        /// <summary>
+        /// A fresh serializer per call limits JSON to 1 MiB and 20 levels of nesting.
+        /// </summary>
+        internal static JavaScriptSerializer J() { return new JavaScriptSerializer { MaxJsonLength = 1048576, RecursionLimit = 20 }; }
+        public static string PathName { get { return Path.Combine(DeskFiles.Root, "lease14.dat"); } }
+        internal static DeskSnapshot Verify(Ticket t, string id, string pub, DateTime now, out DateTime date) {
+            // The payload is capped at 262144 characters (256 KiB) before it is verified or
+            // parsed.
+            if (t == null || t.payload == null || t.payload.Length > 262144) throw new InvalidDataException("Signed lease missing. Check Worker version and LEASE_KEY.");
+            // An ephemeral key avoids creating a persistent key container. Provider type 24 is
+            // needed for SHA256 verification.
+            using (RSACryptoServiceProvider r = new RSACryptoServiceProvider(new CspParameters(24) { Flags = CspProviderFlags.CreateEphemeralKey })) {
+                r.FromXmlString(pub);
+                if (!r.VerifyData(Encoding.UTF8.GetBytes(t.payload), "SHA256", Convert.FromBase64String(t.signature))) throw new InvalidDataException("Invalid lease signature.");
+            }
+            Claim c = J().Deserialize<Claim>(t.payload);
+            // A lease must last exactly 259200 seconds (3 days). It expires at the expiry instant
+            // itself. An issue time may run up to 5 minutes ahead of the local clock, to tolerate
+            // clock skew.
+            if (c == null || c.app != "MagicDesk/14" || c.state == null || c.state.status != "active" || c.state.installationId != id || c.expires - c.issued != 259200 || now >= Epoch.AddSeconds(c.expires) || Epoch.AddSeconds(c.issued) > now.AddMinutes(5)) throw new InvalidDataException("Lease invalid or expired.");
+            date = Epoch.AddSeconds(c.issued); Validate(c.state); return c.state; }
+        /// <summary>
+        /// At least one of search, links, notes or order must be enabled. Every folder and shortcut
+        /// must be non-null with an acceptable path or target.
+        /// </summary>
+        static void Validate(DeskSnapshot s) { if (s.desk == null || s.desk.schema != 1 || s.folders == null || s.desk.shortcuts == null || s.folders.Any(f => f == null || !DeskFiles.ValidPath(f.pathTemplate)) || s.desk.shortcuts.Any(l => l == null || !DeskFiles.Target(l.target)) || (!s.desk.search && !s.desk.links && !s.desk.notes && !s.desk.order)) throw new InvalidDataException("Invalid configuration."); }
+        static string PublicKey() { using (Stream s = typeof(Gate).Assembly.GetManifestResourceStream("desk.pub")) using (StreamReader r = new StreamReader(s)) return r.ReadToEnd(); }
+        public static void Clear() { if (File.Exists(PathName)) File.Delete(PathName); }
+        /// <summary>
+        /// Any failure returns null, so startup falls through to the online check. This covers a
+        /// missing file, DPAPI refusing data from another user, a bad signature or an expired
+        /// lease.
+        /// </summary>
+        public static DeskSnapshot Cached() { try { Ticket t = J().Deserialize<Ticket>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(PathName), null, DataProtectionScope.CurrentUser))); return Verify(t, LicenseIdentity.LoadOrCreate(LicenseIdentity.DefaultPath).Id, PublicKey(), DateTime.UtcNow, out Issued); } catch { return null; } }
+        /// <summary>
+        /// A non-active status clears the cached lease and is returned unsigned, so Decide refuses
+        /// to start. For an active status the signed state replaces s, and the raw lease is read
+        /// again from the response so the exact signed ticket is what gets cached.
+        /// </summary>
+        public static DeskSnapshot Online() { LicenseTestResult r = LicenseTest.Run(); Last = r.Report; StartupDiagnostics.Save(Last); if (!r.Success) throw new IOException(r.Summary); try { DeskSnapshot s = J().Deserialize<DeskSnapshot>(r.Raw); if (s.status != "active") { Clear(); return s; } Validate(s); s = Verify(s.lease, s.installationId, PublicKey(), DateTime.UtcNow, out Issued); Ticket t = J().Deserialize<DeskSnapshot>(r.Raw).lease; DeskFiles.Store("lease14.dat", ProtectedData.Protect(Encoding.UTF8.GetBytes(J().Serialize(t)), null, DataProtectionScope.CurrentUser)); Last += Environment.NewLine + "Signed lease verified; local cache saved."; StartupDiagnostics.Save(Last); return s; } catch (Exception e) { Last += Environment.NewLine + "Stage: validate configuration, signature or save local lease" + Environment.NewLine + StartupDiagnostics.Describe(e); StartupDiagnostics.Save(Last); throw; } }
+        public static bool Start() { return Decide(() => Cached(), () => Online()); }
+        /// <summary>
+        /// The cached lease is tried first and the server only when that fails. Errors are logged
+        /// and turn into false, never an exception.
+        /// </summary>
+        internal static bool Decide(Func<DeskSnapshot> cached, Func<DeskSnapshot> online) { try { Initial = cached(); if (Initial != null) return true; Initial = online(); if (Initial.status == "active") return true; DiagnosticLog.Write("license_start " + Initial.status); }
+            catch (Exception e) { DiagnosticLog.Error("license_start", e); StartupDiagnostics.Save(Last + Environment.NewLine + "Gate error: " + StartupDiagnostics.Describe(e)); } return false; }
+    }
+    public class View15 { public int[] Widths { get; set; } public int[] Order { get; set; } }
+    public class Options15 { public string[] SelectedFolders { get; set; } public bool UseDatabase { get; set; } public int StartTab { get; set; } public string Web { get; set; } public string Pdf { get; set; } public string CompanyRoot { get; set; } public Dictionary<string, List<LinkPlacement>> LinkLayouts { get; set; }
+        public List<string> Favorites { get; set; } public List<string> Categories { get; set; } public List<string> Hidden { get; set; } public Dictionary<string, View15> Views { get; set; }
+        public Options15() { SelectedFolders = new string[0]; UseDatabase = true; Web = Pdf = "System default"; CompanyRoot = ""; LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); Favorites = new List<string>(); Categories = new List<string>(); Hidden = new List<string>(); Views = new Dictionary<string, View15>(); } }
+    public static class Local15 {
+        public static Options15 Options = Load();
+        /// <summary>
+        /// A missing file yields defaults. If Categories, Hidden or Views is null, or anything
+        /// throws, all settings fall back to defaults. Only a null Favorites is repaired in place.
+        /// </summary>
+        public static Options15 Load() { try { string p = Path.Combine(DeskFiles.Root, "ui.json"); Options15 o = File.Exists(p) ? Gate.J().Deserialize<Options15>(File.ReadAllText(p)) : new Options15(); if (o == null || o.Categories == null || o.Hidden == null || o.Views == null) throw new IOException(); if (o.Favorites == null) o.Favorites = new List<string>(); LinkLayouts17.Validate(o); return o; } catch { return new Options15(); } }
+        public static void Save() { DeskFiles.Store("ui.json", Encoding.UTF8.GetBytes(Gate.J().Serialize(Options))); }
+        public static void Prepare(string legacyRoot = null) {
+            string oldRoot = legacyRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MagicFinder");
+            string legacy = Path.Combine(oldRoot, "license-test.dat");
+            string current = LicenseIdentity.DefaultPath;
+            // Migration runs only when the new identity file is absent, and the legacy file is
+            // left in place. Errors are rethrown so Main aborts startup.
+            if (!File.Exists(current) && File.Exists(legacy)) { try { LicenseIdentity.LoadOrCreate(legacy); DeskFiles.Store("license-test.dat", File.ReadAllBytes(legacy)); LicenseIdentity.LoadOrCreate(current); DiagnosticLog.Write("identity_migrated_legacy_preserved"); } catch (Exception ex) { DiagnosticLog.Error("identity_migration", ex); throw; } }
+        }
+        public static string Resolve(string path) {
+            if (string.IsNullOrEmpty(path)) return "";
+            // With no CompanyRoot setting, the OneDriveCommercial variable is used. If neither is
+            // set the result is "". Trimming avoids a doubled separator: "C:\Co\" + "\Docs" gives
+            // "C:\Co\Docs".
+            if (path.StartsWith("%CompanyRoot%", StringComparison.OrdinalIgnoreCase)) {
+                string r = Options.CompanyRoot;
+                if (string.IsNullOrWhiteSpace(r)) r = Environment.GetEnvironmentVariable("OneDriveCommercial");
+                if (string.IsNullOrWhiteSpace(r)) return "";
+                return r.TrimEnd('\\', '/') + path.Substring("%CompanyRoot%".Length);
+            }
+            return LicenseTest.ResolveTemplate(path);
+        }
+
+        public static string App(string name) {
+            // Names other than the three listed return null.
+            string exe = name == "Chrome" ? "chrome.exe" : name == "Microsoft Edge" ? "msedge.exe" : name == "Adobe Acrobat Reader" ? "AcroRd32.exe" : null;
+            if (exe == null) return null;
+            // App Paths keys are searched in HKCU before HKLM, in both the native and WOW6432Node
+            // views. Surrounding quotes are stripped from the default value.
+            foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
+                foreach (string n in name == "Adobe Acrobat Reader" ? new[] { "AcroRd32.exe", "Acrobat.exe" } : new[] { exe })
+                    foreach (string b in new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\App Paths\" }) using (RegistryKey k = root.OpenSubKey(b + n)) {
+                        string p = k == null ? null : k.GetValue(null) as string;
+                        if (p != null && File.Exists(p.Trim('"'))) return p.Trim('"');
+                    }
+            // Fixed install folders are the fallback. For Adobe Acrobat Reader this probes only
+            // Acrobat.exe.
+            foreach (string root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) }) {
+                string p = Path.Combine(root, name == "Chrome" ? @"Google\Chrome\Application\chrome.exe" : name == "Microsoft Edge" ? @"Microsoft\Edge\Application\msedge.exe" : @"Adobe\Acrobat DC\Acrobat\Acrobat.exe");
+                if (File.Exists(p)) return p;
+            }
+            return null;
+        }
+
+        public static Dictionary<string, object> Request(string endpoint, Dictionary<string, object> data) {
+            LicenseIdentity who = LicenseIdentity.LoadOrCreate(LicenseIdentity.DefaultPath);
+            // This overwrites any installationId the caller placed in data.
+            data["installationId"] = who.Id;
+            LicenseHttpResponse r = LicenseTest.Send(endpoint, Gate.J().Serialize(data), who.Token);
+            // The server's "error" field is preferred; otherwise the message shows only the status
+            // code.
+            if (r.Code != 200) { string msg = "Server request failed (" + r.Code + ")."; try { msg = (string)Gate.J().Deserialize<Dictionary<string, object>>(r.Body)["error"]; } catch { } throw new IOException(msg); }
+            return Gate.J().Deserialize<Dictionary<string, object>>(r.Body); }
+    }
+    public static class StartupDiagnostics {
+        /// <summary>
+        /// At most 5 levels of the inner-exception chain are kept. Bearer tokens are masked, and so
+        /// is any run of 43 or more base64url characters: a 32-byte value encodes to 43 characters.
+        /// </summary>
+        public static string Describe(Exception e) { List<string> parts = new List<string>(); for (int i = 0; e != null && i < 5; i++, e = e.InnerException) { string m = e.Message ?? ""; m = Regex.Replace(m, @"(?i)Bearer\s+\S+", "Bearer [redacted]"); m = Regex.Replace(m, @"[A-Za-z0-9_-]{43,}", "[redacted]"); parts.Add(e.GetType().FullName + " HRESULT=" + e.HResult.ToString("X8") + " " + m); } return string.Join(Environment.NewLine, parts); }
+        /// <summary>
+        /// The single diagnostic file is overwritten each time. A failed save is only logged, so
+        /// reporting never breaks startup.
+        /// </summary>
+        public static void Save(string text) { try { DeskFiles.Store("startup-diagnostic.txt", Encoding.UTF8.GetBytes("Magic Desk 0.17 / " + DateTime.UtcNow.ToString("o") + Environment.NewLine + text)); } catch (Exception e) { DiagnosticLog.Error("diagnostic_save", e); } }
+        /// <summary>
+        /// Last is reset so the report holds only this run. The identity file path is always
+        /// prepended.
+        /// </summary>
+        public static LicenseTestResult Run() { Gate.Last = ""; LicenseTestResult r = new LicenseTestResult(); try { Local15.Prepare(); DeskSnapshot s = Gate.Online(); r.Success = true; r.Status = s.status; r.Summary = s.status == "active" ? "ACTIVE - Signed license verified and saved." : s.status.ToUpperInvariant() + " - Main window cannot start. Review this installation in the admin panel."; r.Report = Gate.Last + Environment.NewLine + "Signed lease: " + (s.status == "active" ? "verified" : "not issued"); }
+            catch (Exception e) { r.Summary = "FAILED - See the detailed report below."; r.Report = Gate.Last + Environment.NewLine + Describe(e); } r.Report = "Identity file: " + LicenseIdentity.DefaultPath + Environment.NewLine + r.Report; Save(r.Report); return r; }
+        public static void Show() { DiagnosticLog.Start(null); using (LicenseTestForm f = new LicenseTestForm()) Application.Run(f); }
+    }
+    public class BackupEnvelope { public int version { get; set; } public string createdUtc { get; set; } public Dictionary<string, object> files { get; set; } }
+    public class SupplierList { public string[] items { get; set; } }
+
+    public class LinkPlacement { public string Key { get; set; } public bool NewRow { get; set; } }
+    /// <summary>
+    /// Caps: 500 layouts, keys of 220 characters, 2000 placements per layout and placement keys of
+    /// 2300 characters. A null dictionary becomes empty instead of failing.
+    /// </summary>
+    public static class LinkLayouts17 { public static void Validate(Options15 o) { if (o.LinkLayouts == null) o.LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); if (o.LinkLayouts.Count > 500 || o.LinkLayouts.Any(p => p.Key.Length > 220 || p.Value == null || p.Value.Count > 2000 || p.Value.Any(x => x == null || x.Key == null || x.Key.Length > 2300))) throw new IOException("Invalid link layout."); } }
 }

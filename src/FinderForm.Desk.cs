@@ -22,8 +22,8 @@ protected override void Dispose(bool disposing){if(disposing){timer.Dispose();po
 /// Every licence-gated folder, database, link and page depends on this.
 /// </summary>
 bool Managed=>snapshot!=null&&snapshot.status=="active"&&snapshot.desk!=null&&snapshot.desk.schema==1;
-IEnumerable<FolderSource> EffectiveFolders()=>Managed?(snapshot.folders??new DeskFolder[0]).Select(x=>new FolderSource(x.name,Local15.Resolve(x.pathTemplate))):Enumerable.Empty<FolderSource>();
-string EffectiveDatabase()=>Managed?Local15.Resolve(snapshot.desk.database??""):"";
+IEnumerable<FolderSource> EffectiveFolders()=>Managed?(snapshot.folders??new DeskFolder[0]).Select(x=>new FolderSource(x.name,Local.Resolve(x.pathTemplate))):Enumerable.Empty<FolderSource>();
+string EffectiveDatabase()=>Managed?Local.Resolve(snapshot.desk.database??""):"";
 void InitDesk(Control[] searchable){searchControls=searchable;title.Left=76;title.Width=210;Bitmap markImage;
 // Image.FromStream needs its stream open for the image's lifetime, so the image is copied into a
 // new Bitmap before both are disposed.
@@ -36,13 +36,13 @@ linksPage.SetBounds(24,82,1052,552);linksPage.Anchor=AnchorStyles.Top|AnchorStyl
 InitPages(mark);
 // If loading fails, linksReadError makes every later edit throw before saving, so the unreadable
 // file is never overwritten.
-Init15();string f;try{f=Path.Combine(DeskFiles.Root,"links.xml");if(File.Exists(f))personal=XElement.Load(f).Elements("link").Select(x=>new DeskLink{name=(string)x.Attribute("name"),category=(string)x.Attribute("category"),target=(string)x.Attribute("target")}).ToList();}catch{linksReadError=true;status.Text="Could not load personal links. Original file preserved.";}RepaintDesk();ApplyTheme(this);}
+InitHandlers();string f;try{f=Path.Combine(DeskFiles.Root,"links.xml");if(File.Exists(f))personal=XElement.Load(f).Elements("link").Select(x=>new DeskLink{name=(string)x.Attribute("name"),category=(string)x.Attribute("category"),target=(string)x.Attribute("target")}).ToList();}catch{linksReadError=true;status.Text="Could not load personal links. Original file preserved.";}RepaintDesk();ApplyTheme(this);}
 void SwitchTab(bool links){SelectPage(links?1:0);}
 /// <summary>
 /// Open comes before the storage check, so company links still open when personal links failed to
 /// load. Edits work on a copy, and personal is replaced only after Store succeeds.
 /// </summary>
-void LinkAction(string op,DeskLink link=null){if(page!=1||Managed&&!snapshot.desk.links)return;if(op!="Add link"&&link==null)return;try{if(op=="Open"){if(!DeskFiles.Target(link.target))throw new IOException("Invalid target.");string path=Local15.Resolve(link.target);if(DeskFiles.ValidPath(link.target)&&!File.Exists(path)&&!Directory.Exists(path))throw new IOException("File or folder unavailable.");OpenTarget(path);return;}if(linksReadError)throw new IOException("Personal link storage could not be loaded.");if(op!="Add link"&&!personal.Contains(link)){MessageBox.Show(this,"Company links are managed in the license panel.","Magic Desk");return;}var values=personal.ToList();
+void LinkAction(string op,DeskLink link=null){if(page!=1||Managed&&!snapshot.desk.links)return;if(op!="Add link"&&link==null)return;try{if(op=="Open"){if(!DeskFiles.Target(link.target))throw new IOException("Invalid target.");string path=Local.Resolve(link.target);if(DeskFiles.ValidPath(link.target)&&!File.Exists(path)&&!Directory.Exists(path))throw new IOException("File or folder unavailable.");OpenTarget(path);return;}if(linksReadError)throw new IOException("Personal link storage could not be loaded.");if(op!="Add link"&&!personal.Contains(link)){MessageBox.Show(this,"Company links are managed in the license panel.","Magic Desk");return;}var values=personal.ToList();
 if(op=="Remove"){if(MessageBox.Show(this,"Remove this personal link?","Magic Desk",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;values.Remove(link);}else using(var form=new Form{Text=op,ClientSize=new Size(620,240),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false}){var name=new TextBox{Text=op=="Edit"?link.name:"",MaxLength=80};var target=new TextBox{Text=op=="Edit"?link.target:"",MaxLength=2048};
 name.SetBounds(100,18,490,27);target.SetBounds(100,59,490,27);var file=new ThemeButton{Text="File..."};var folder=new ThemeButton{Text="Folder..."};var save=new ThemeButton{Text="Save"};var cancel=new ThemeButton{Text="Cancel",DialogResult=DialogResult.Cancel};
 file.SetBounds(100,99,110,32);folder.SetBounds(222,99,110,32);save.SetBounds(370,194,100,32);cancel.SetBounds(484,194,106,32);
@@ -75,9 +75,9 @@ if(Gate.Initial!=null){ApplySnapshot(Gate.Initial);checkedUtc=Gate.Issued;lastRe
 else RefreshDesk(false);
 RestoreSources();
 // FirstOrDefault yields 0 when no page is allowed. SelectPage then ignores it.
-SelectPage(Allowed(Local15.Options.StartTab)?Local15.Options.StartTab:Enumerable.Range(0,4).FirstOrDefault(Allowed));PingActive();
+SelectPage(Allowed(Local.Options.StartTab)?Local.Options.StartTab:Enumerable.Range(0,4).FirstOrDefault(Allowed));PingActive();
 }
-void Diagnostics(){ShowDiagnostics15();}
+void Diagnostics(){ShowDiagnostics();}
 static ListView Table(params string[] columns){var t=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false,HideSelection=false,AllowColumnReorder=true};foreach(string c in columns)t.Columns.Add(c,c=="Heading"?280:150);return t;}
 static Button Btn(string label,Action fn,int width=110){var b=new ThemeButton{Text=label,Width=width,Height=33};b.Click+=(s,e)=>fn();return b;}
 static FlowLayoutPanel Bar(Control parent){var p=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=44};parent.Controls.Add(p);return p;}
@@ -94,7 +94,7 @@ Controls.AddRange(new Control[]{mark,tabSearch,tabLinks,notesTab,orderTab,linksP
 var bar=Bar(linksPage);bar.Controls.Add(Btn("Categories",()=>ManageCategories(),112));bar.Controls.Add(Btn("Arrange links",()=>ArrangeLinks(),120));bar.Controls.Add(Btn("Add link",()=>LinkAction("Add link"),110));bar.Controls.Add(Btn("Add category",delegate{
 // Case-insensitive Distinct stores "Sales" and "sales" once. Adding a category also removes it
 // from the hidden list. extraCategories changes only after the file is stored.
-string title="Add category";string[] fields={"Category"};var r=EditFields(title,fields,new[]{""});if(r==null||r[0].Length==0)return;if(r[0].Length>100||r[0].Split('/').Length>2||r[0].Split('/').Any(String.IsNullOrWhiteSpace)){MessageBox.Show(this,"Use Category or Category/Subcategory (up to 100 characters).");return;}Local15.Options.Hidden.Remove(r[0]);Local15.Save();var names=extraCategories.Concat(r).Distinct(StringComparer.OrdinalIgnoreCase).ToList();try{DeskFiles.Store("categories.xml",Encoding.UTF8.GetBytes(new XElement("categories",names.Select(x=>new XElement("name",x))).ToString()));extraCategories=names;ReloadLinks();}catch(Exception error){MessageBox.Show(this,error.Message);}},110));
+string title="Add category";string[] fields={"Category"};var r=EditFields(title,fields,new[]{""});if(r==null||r[0].Length==0)return;if(r[0].Length>100||r[0].Split('/').Length>2||r[0].Split('/').Any(String.IsNullOrWhiteSpace)){MessageBox.Show(this,"Use Category or Category/Subcategory (up to 100 characters).");return;}Local.Options.Hidden.Remove(r[0]);Local.Save();var names=extraCategories.Concat(r).Distinct(StringComparer.OrdinalIgnoreCase).ToList();try{DeskFiles.Store("categories.xml",Encoding.UTF8.GetBytes(new XElement("categories",names.Select(x=>new XElement("name",x))).ToString()));extraCategories=names;ReloadLinks();}catch(Exception error){MessageBox.Show(this,error.Message);}},110));
 string p;try{p=Path.Combine(DeskFiles.Root,"categories.xml");if(File.Exists(p))extraCategories=XElement.Load(p).Elements("name").Select(x=>x.Value).ToList();}catch{status.Text="Categories could not be loaded.";}InitNotes();InitOrders();
 FormClosed+=(s,e)=>{autosave.Dispose();poll.Dispose();};}
 }
@@ -115,7 +115,7 @@ string Group(DeskLink l)=>String.IsNullOrWhiteSpace(l.category)?(l.target.Starts
 /// The first spelling met wins. Local options come first, then licence categories, added
 /// categories, link groups, and finally the three defaults.
 /// </summary>
-IEnumerable<string>Categories()=>Local15.Options.Categories.Concat(Managed?(snapshot.desk.categories??new DeskCategory[0]).Select(c=>c.name):Enumerable.Empty<string>()).Concat(extraCategories).Concat(AllLinks().Select(Group)).Concat(new[]{"Websites","Files","Folders"}).Distinct(StringComparer.OrdinalIgnoreCase);
+IEnumerable<string>Categories()=>Local.Options.Categories.Concat(Managed?(snapshot.desk.categories??new DeskCategory[0]).Select(c=>c.name):Enumerable.Empty<string>()).Concat(extraCategories).Concat(AllLinks().Select(Group)).Concat(new[]{"Websites","Files","Folders"}).Distinct(StringComparer.OrdinalIgnoreCase);
 /// <summary>
 /// Company shortcuts come before personal links.
 /// </summary>

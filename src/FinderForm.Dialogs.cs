@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace MagicFinder {
     public partial class FinderForm : Form {
-        private void Init16() {
+        private void InitReminders() {
             reminderTimer.Tick += delegate { ShowReminders(); };
             reminderTimer.Start();
             // BeginInvoke queues the first check until the Shown handler returns and the window is
@@ -52,7 +52,7 @@ namespace MagicFinder {
                     // Options, personal links and the extra categories are stored in that order
                     // before reloading; any exception is shown in the dialog and the reload is
                     // skipped.
-                    try { Local15.Save(); SavePersonal(); DeskFiles.Store("categories.xml", Encoding.UTF8.GetBytes(new XElement("categories", extraCategories.Select(x => new XElement("name", x))).ToString())); reload(); ReloadLinks(); }
+                    try { Local.Save(); SavePersonal(); DeskFiles.Store("categories.xml", Encoding.UTF8.GetBytes(new XElement("categories", extraCategories.Select(x => new XElement("name", x))).ToString())); reload(); ReloadLinks(); }
                     catch (Exception e) { MessageBox.Show(f, e.Message); }
                 };
                 bar.Controls.Add(Btn("Add", delegate {
@@ -63,7 +63,7 @@ namespace MagicFinder {
                     string name = d[0].Trim(); if (name.Split('/').Length > 2 || name.Split('/').Any(string.IsNullOrWhiteSpace)) { MessageBox.Show(f, "Use Category or Category/Subcategory."); return; }
                     // Adding a name also unhides it, so re-adding a hidden category makes it
                     // visible again.
-                    Local15.Options.Categories.Add(name); Local15.Options.Hidden.Remove(name); save();
+                    Local.Options.Categories.Add(name); Local.Options.Hidden.Remove(name); save();
                 }, 110));
                 bar.Controls.Add(Btn("Rename", delegate {
                     string c = selected(); if (c == null) return;
@@ -78,26 +78,26 @@ namespace MagicFinder {
                     // "Websites/Mail" into "Sites/Mail".
                     foreach (DeskLink l in personal.Where(x => Group(x) == c || Group(x).StartsWith(c + "/"))) l.category = n + Group(l).Substring(c.Length);
                     // Distinct merges entries when the new name already exists as a category.
-                    Local15.Options.Categories = Categories().Select(x => x == c || x.StartsWith(c + "/") ? n + x.Substring(c.Length) : x).Distinct().ToList();
+                    Local.Options.Categories = Categories().Select(x => x == c || x.StartsWith(c + "/") ? n + x.Substring(c.Length) : x).Distinct().ToList();
                     extraCategories = extraCategories.Where(x => x != c && !x.StartsWith(c + "/")).ToList(); save();
                 }, 110));
                 // Remove returns false when c was not hidden, which turns this into a toggle.
-                bar.Controls.Add(Btn("Hide / show", delegate { string c = selected(); if (c == null) return; if (!Local15.Options.Hidden.Remove(c)) Local15.Options.Hidden.Add(c); save(); }, 110));
+                bar.Controls.Add(Btn("Hide / show", delegate { string c = selected(); if (c == null) return; if (!Local.Options.Hidden.Remove(c)) Local.Options.Hidden.Add(c); save(); }, 110));
                 bar.Controls.Add(Btn("Remove", delegate {
                     string c = selected(); if (c == null) return;
                     if (MessageBox.Show(f, "Move personal links to Files and hide this category? Company links remain managed on the server.", "Categories", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                     foreach (DeskLink l in personal.Where(x => Group(x) == c || Group(x).StartsWith(c + "/"))) l.category = "Files";
-                    Local15.Options.Categories = Categories().Where(x => x != c && !x.StartsWith(c + "/")).ToList();
+                    Local.Options.Categories = Categories().Where(x => x != c && !x.StartsWith(c + "/")).ToList();
                     extraCategories = extraCategories.Where(x => x != c && !x.StartsWith(c + "/")).ToList();
                     // Only c itself is added to Hidden, so company links still filed under it stay
                     // out of view after the personal ones move to Files.
-                    Local15.Options.Hidden.Add(c); save();
+                    Local.Options.Hidden.Add(c); save();
                 }, 110));
                 foreach (int delta in new[] { -1, 1 }) bar.Controls.Add(Btn(delta < 0 ? "Move up" : "Move down", delegate {
                     string c = selected(); var list2 = Categories().ToList(); int i = list2.IndexOf(c), j = i + delta;
                     // A missing selection gives IndexOf -1 and returns. The item is reselected
                     // after save because reload clears the list.
-                    if (i < 0 || j < 0 || j >= list2.Count) return; list2.RemoveAt(i); list2.Insert(j, c); Local15.Options.Categories = list2; save(); list.SelectedItem = c;
+                    if (i < 0 || j < 0 || j >= list2.Count) return; list2.RemoveAt(i); list2.Insert(j, c); Local.Options.Categories = list2; save(); list.SelectedItem = c;
                 }, 110));
                 bar.Controls.Add(Btn("Close", delegate { f.Close(); }, 110));
                 ApplyTheme(f); f.ShowDialog(this);
@@ -117,9 +117,9 @@ namespace MagicFinder {
                 int[] available = Enumerable.Range(0, 4).Where(Allowed).ToArray();
                 // StartTab is clamped to 0..3 for the names lookup; if that tab is not allowed,
                 // Choice falls back to the first allowed tab.
-                ComboBox start = Choice(available.Select(i => names[i]), names[Math.Max(0, Math.Min(3, Local15.Options.StartTab))]);
-                ComboBox web = Choice(new[] { "System default", "Chrome", "Microsoft Edge" }.Where(x => x == "System default" || Local15.App(x) != null), Local15.Options.Web);
-                ComboBox pdf = Choice(new[] { "System default", "Adobe Acrobat Reader", "Chrome", "Microsoft Edge" }.Where(x => x == "System default" || Local15.App(x) != null), Local15.Options.Pdf);
+                ComboBox start = Choice(available.Select(i => names[i]), names[Math.Max(0, Math.Min(3, Local.Options.StartTab))]);
+                ComboBox web = Choice(new[] { "System default", "Chrome", "Microsoft Edge" }.Where(x => x == "System default" || Local.App(x) != null), Local.Options.Web);
+                ComboBox pdf = Choice(new[] { "System default", "Adobe Acrobat Reader", "Chrome", "Microsoft Edge" }.Where(x => x == "System default" || Local.App(x) != null), Local.Options.Pdf);
                 // Controls and label texts share one index y, so both arrays must stay in the same
                 // order. Rows sit 43 pixels apart: 18, 61, 104 and so on.
                 int y = 0; foreach (Control c in new Control[] { theme, scope, size, start, web, pdf }) {
@@ -136,22 +136,22 @@ namespace MagicFinder {
                     // The combo lists only allowed tabs, so its index is mapped back through
                     // available. With available {0,2,3}, picking "Notes" (combo index 1) stores
                     // tab 2.
-                    Local15.Options.StartTab = start.SelectedIndex >= 0 ? available[start.SelectedIndex] : 0;
-                    Local15.Options.Web = web.Text; Local15.Options.Pdf = pdf.Text;
-                    try { Local15.Save(); Pref.Save(); RebuildSources(null); RestoreSources(); ApplyTheme(this); ApplyGrid(); f.Close(); }
+                    Local.Options.StartTab = start.SelectedIndex >= 0 ? available[start.SelectedIndex] : 0;
+                    Local.Options.Web = web.Text; Local.Options.Pdf = pdf.Text;
+                    try { Local.Save(); Pref.Save(); RebuildSources(null); RestoreSources(); ApplyTheme(this); ApplyGrid(); f.Close(); }
                     catch (Exception e) { MessageBox.Show(f, e.Message); }
                 }, 110));
                 bar.Controls.Add(Btn("Cancel", delegate { f.Close(); }, 110));
                 ApplyTheme(f); f.ShowDialog(this);
             }
         }
-        private void ShowDiagnostics15() {
+        private void ShowDiagnostics() {
             using (Form f = new Form { Text = "Magic Desk diagnostics", ClientSize = new Size(760, 550), MinimumSize = new Size(700, 500), Font = Font, StartPosition = FormStartPosition.CenterParent }) {
                 // The next automatic check is shown as 72 hours after the last applied time.
                 TextBox report = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Text = "Last applied (UTC): " + (checkedUtc == DateTime.MinValue ? "never" : checkedUtc.ToString("u")) + Environment.NewLine + "Next automatic check: " + (checkedUtc == DateTime.MinValue ? "next start" : "first start after " + checkedUtc.AddHours(72).ToString("u")) + Environment.NewLine + lastReport };
                 Panel locations = new Panel { Width = 760, Dock = DockStyle.Bottom, Height = 135, Padding = new Padding(12) };
                 locations.Controls.Add(new Label { Text = "Company sync root", Left = 12, Top = 12, Width = 320, Height = 24, Font = new Font(Font, FontStyle.Bold) });
-                TextBox root = new TextBox { Text = Local15.Options.CompanyRoot, Left = 12, Top = 42, Width = 620, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top };
+                TextBox root = new TextBox { Text = Local.Options.CompanyRoot, Left = 12, Top = 42, Width = 620, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top };
                 Button browse = Btn("Browse...", delegate { using (FolderBrowserDialog d = new FolderBrowserDialog()) { if (Directory.Exists(root.Text)) d.SelectedPath = root.Text; if (d.ShowDialog(f) == DialogResult.OK) root.Text = d.SelectedPath; } }, 104); browse.SetBounds(644, 40, 104, 32); browse.Anchor = AnchorStyles.Right | AnchorStyles.Top; locations.Controls.AddRange(new Control[] { root, browse, new Label { Text = "Maps %CompanyRoot% for this PC. Leave empty to use OneDriveCommercial.\r\nSave the location before checking the assigned folders.", Left = 12, Top = 80, Width = 730, Height = 48, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top } });
                 f.Controls.Add(report); f.Controls.Add(locations);
                 FlowLayoutPanel bar = Bar(f); bar.Height = 48;
@@ -162,7 +162,7 @@ namespace MagicFinder {
                     if (value.Length > 0 && (!Path.IsPathRooted(value) || !Directory.Exists(value))) { MessageBox.Show(f, "Select an existing absolute folder for this PC."); return; }
                     // On a failed save the in-memory root is put back, so it keeps matching what
                     // was last stored.
-                    string old = Local15.Options.CompanyRoot; try { Local15.Options.CompanyRoot = value; Local15.Save(); } catch (Exception e) { Local15.Options.CompanyRoot = old; MessageBox.Show(f, e.Message); return; }
+                    string old = Local.Options.CompanyRoot; try { Local.Options.CompanyRoot = value; Local.Save(); } catch (Exception e) { Local.Options.CompanyRoot = old; MessageBox.Show(f, e.Message); return; }
                     // Results from the old root are dropped and any running scan is cancelled
                     // before the sources are rebuilt.
                     if (scan != null) { scan.Cancel = true; scan = null; timer.Stop(); SetBusy(false); } Rows.Clear(); Grid.RowCount = 0; RebuildSources(null); RestoreSources(); MessageBox.Show(f, "Location saved.", "Diagnostics");
@@ -190,17 +190,17 @@ namespace MagicFinder {
                 // cast it to string on that basis.
                 if (s == null || s.Length > 400000) throw new IOException("Invalid backup data.");
                 if (kv.Key == "ui.json") {
-                    Options15 o = Gate.J().Deserialize<Options15>(s);
+                    Options o = Gate.J().Deserialize<Options>(s);
                     if (o == null || o.Categories == null || o.Hidden == null || o.Views == null) throw new IOException("Invalid UI backup.");
                     // Older backups without Favorites are given an empty list instead of being
                     // rejected.
                     if (o.Favorites == null) o.Favorites = new List<string>();
-                    LinkLayouts17.Validate(o);
+                    LinkLayouts.Validate(o);
                     if (o.Favorites.Any(x => x == null || x.Length > 2300)) throw new IOException("Invalid favorite.");
                     // The restored UI options keep this PC's current CompanyRoot rather than the
                     // backed-up one, and the re-serialized text replaces the entry in files for
                     // the caller.
-                    o.CompanyRoot = Local15.Options.CompanyRoot; files[kv.Key] = Gate.J().Serialize(o);
+                    o.CompanyRoot = Local.Options.CompanyRoot; files[kv.Key] = Gate.J().Serialize(o);
                 }
             }
             foreach (KeyValuePair<string, object> entry in files.Where(p => p.Key.EndsWith(".xml"))) {
@@ -233,16 +233,16 @@ namespace MagicFinder {
         /// mark, and identical links share one entry.
         /// </summary>
         private static string FavoriteKey(DeskLink l) { return l.name + "\n" + l.target; }
-        private bool Favorite(DeskLink l) { return (Local15.Options.Favorites ?? new List<string>()).Contains(FavoriteKey(l)); }
+        private bool Favorite(DeskLink l) { return (Local.Options.Favorites ?? new List<string>()).Contains(FavoriteKey(l)); }
         private void ToggleFavorite(DeskLink l) {
             // A separate copy is taken so the catch block can restore the exact prior list.
-            List<string> old = (Local15.Options.Favorites ?? new List<string>()).ToList();
+            List<string> old = (Local.Options.Favorites ?? new List<string>()).ToList();
             try {
-                if (Local15.Options.Favorites == null) Local15.Options.Favorites = new List<string>();
+                if (Local.Options.Favorites == null) Local.Options.Favorites = new List<string>();
                 string key = FavoriteKey(l);
-                if (!Local15.Options.Favorites.Remove(key)) Local15.Options.Favorites.Add(key);
-                Local15.Save(); ReloadLinks();
-            } catch (Exception e) { Local15.Options.Favorites = old; MessageBox.Show(this, e.Message, "Favorites"); }
+                if (!Local.Options.Favorites.Remove(key)) Local.Options.Favorites.Add(key);
+                Local.Save(); ReloadLinks();
+            } catch (Exception e) { Local.Options.Favorites = old; MessageBox.Show(this, e.Message, "Favorites"); }
         }
         private FlowLayoutPanel LinkRow(int indent = 4) {
             // Rows are at least 260 pixels wide, otherwise the page width less 45; a height of 0

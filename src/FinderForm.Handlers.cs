@@ -51,7 +51,7 @@ ApplyTheme(d);d.ShowDialog(this);}}finally{reminderOpen=false;reminderDeferredUn
 /// 7-column permutation is returned unchanged, so already upgraded or damaged views pass through.
 /// Order[i] is the display position of column i.
 /// </summary>
-internal static View15 UpgradeOrderView(View15 old){
+internal static ColumnLayout UpgradeOrderView(ColumnLayout old){
 if(old==null||old.Widths==null||old.Order==null||old.Widths.Length!=7||old.Order.Length!=7||!old.Order.OrderBy(x=>x).SequenceEqual(Enumerable.Range(0,7)))return old;
 // Old column i becomes new column map[i]. New column 2 has no old source and gets a width of 150.
 int[] map={0,1,4,3,5,6,7};var w=new int[8];
@@ -65,9 +65,9 @@ int after=shown.IndexOf(0)+1;if(after<shown.Count&&shown[after]==1)after++;
 shown.Insert(after,2);
 // Turns the column sequence back into per-column display positions.
 var order=new int[8];for(int i=0;i<8;i++)order[shown[i]]=i;
-return new View15{Widths=w,Order=order};}
+return new ColumnLayout{Widths=w,Order=order};}
 void MigrateOrderLayouts(){
-View15 v;foreach(var scope in new[]{"orders","history"})if(Local15.Options.Views.TryGetValue(scope,out v))Local15.Options.Views[scope]=UpgradeOrderView(v);
+ColumnLayout v;foreach(var scope in new[]{"orders","history"})if(Local.Options.Views.TryGetValue(scope,out v))Local.Options.Views[scope]=UpgradeOrderView(v);
 }
 void PrepareOrderCopy(OrderItem item,int column){
 // Cleared first so an empty menu tells the caller not to show it.
@@ -108,20 +108,20 @@ return plan;}
 void RenderLinkRows(string scope,IEnumerable<DeskLink> links,int indent){
 var all=links.ToArray();
 FlowLayoutPanel row=null;
-foreach(var p in LinkPlan(scope,all,Local15.Options.LinkLayouts)){
+foreach(var p in LinkPlan(scope,all,Local.Options.LinkLayouts)){
 // The first tile always starts a row, even without NewRow.
 if(row==null||p.NewRow)row=LinkRow(indent);
 AddLinkTile(row,all.First(l=>FavoriteKey(l)==p.Key));}}
 void ArrangeLinks(){
 var all=AllLinks();var scopes=new List<ArrangeScope>();
-var favorites=all.Where(Favorite).OrderBy(l=>Local15.Options.Favorites.IndexOf(FavoriteKey(l))).ToArray();
+var favorites=all.Where(Favorite).OrderBy(l=>Local.Options.Favorites.IndexOf(FavoriteKey(l))).ToArray();
 if(favorites.Length>0)scopes.Add(new ArrangeScope{Key="favorites",Name="Favorites",Links=favorites});
 foreach(var cat in Categories().Where(CategoryVisible)){var c=all.Where(l=>Group(l).Equals(cat,StringComparison.OrdinalIgnoreCase)).ToArray();
 if(c.Length>0)scopes.Add(new ArrangeScope{Key="category:"+cat,Name=cat,Links=c});}
 if(scopes.Count==0){MessageBox.Show(this,"Add a link first.","Arrange links");return;}
 // Edits go to staged. The live layouts change only when Save assigns it, so Cancel discards
 // everything.
-var staged=Gate.J().Deserialize<Dictionary<string,List<LinkPlacement>>>(Gate.J().Serialize(Local15.Options.LinkLayouts));
+var staged=Gate.J().Deserialize<Dictionary<string,List<LinkPlacement>>>(Gate.J().Serialize(Local.Options.LinkLayouts));
 using(var d=new Form{Text="Arrange links",Font=Font,ClientSize=new Size(760,480),MinimumSize=new Size(650,430),StartPosition=FormStartPosition.CenterParent}){
 var top=new Panel{Dock=DockStyle.Top,Height=90};
 var choice=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Left=14,Top=14,Width=450};
@@ -168,9 +168,9 @@ bar.Controls.Add(Btn("Remove row break",()=>row(false),145));
 bar.Controls.Add(Btn("Reset category",delegate{if(current==null)return;staged.Remove(LayoutKey(current.Key));fill();},120));
 // Puts Save and Cancel on their own line.
 bar.SetFlowBreak(bar.Controls[bar.Controls.Count-1],true);
-bar.Controls.Add(Btn("Save",delegate{store();var before=Local15.Options.LinkLayouts;try{
-Local15.Options.LinkLayouts=staged;LinkLayouts17.Validate(Local15.Options);Local15.Save();ReloadLinks();d.Close();
-}catch(Exception x){Local15.Options.LinkLayouts=before;MessageBox.Show(d,x.Message,"Arrange links");}},95));
+bar.Controls.Add(Btn("Save",delegate{store();var before=Local.Options.LinkLayouts;try{
+Local.Options.LinkLayouts=staged;LinkLayouts.Validate(Local.Options);Local.Save();ReloadLinks();d.Close();
+}catch(Exception x){Local.Options.LinkLayouts=before;MessageBox.Show(d,x.Message,"Arrange links");}},95));
 bar.Controls.Add(Btn("Cancel",delegate{d.Close();},95));
 choice.SelectedIndex=0;ApplyTheme(d);d.ShowDialog(this);}}
 void eq(object _x,EventArgs _x1){ShowSettings();}

@@ -129,7 +129,7 @@ namespace MagicFinder
             addOrder.Enabled = editOrder.Enabled = deleteOrder.Enabled = !viewing && !orderBusy;
             backOrder.Enabled = !orderBusy && offset > 0; nextOrder.Enabled = !orderBusy && more;
         }
-        static string OrderRequest(Dictionary<string, object> v) { return Gate.J().Serialize(Local15.Request("api/orders", v)); }
+        static string OrderRequest(Dictionary<string, object> v) { return Gate.J().Serialize(Local.Request("api/orders", v)); }
         static Dictionary<string, object> Obj(string key, object value) { return new Dictionary<string, object> { { key, value } }; }
         /// <summary>
         /// Adds the operation, the desk's team and the configuration version the caller saw to data
@@ -141,8 +141,8 @@ namespace MagicFinder
             // Skipped while RestoreSources sets the boxes, so those programmatic changes are not
             // saved back.
             if (switching) return;
-            Local15.Options.UseDatabase = database.Checked; Local15.Options.SelectedFolders = folderChecks.Where(c => c.Checked).Select(c => ((FolderSource)c.Tag).Name).ToArray();
-            try { Local15.Save(); }
+            Local.Options.UseDatabase = database.Checked; Local.Options.SelectedFolders = folderChecks.Where(c => c.Checked).Select(c => ((FolderSource)c.Tag).Name).ToArray();
+            try { Local.Save(); }
             catch (Exception e) { DiagnosticLog.Error("source_selection", e); }
         }
         void RestoreSources()
@@ -150,8 +150,8 @@ namespace MagicFinder
             if (!Managed) return; switching = true;
             try
             {
-                HashSet<string> selected = new HashSet<string>(Local15.Options.SelectedFolders ?? new string[0], StringComparer.OrdinalIgnoreCase);
-                database.Checked = Local15.Options.UseDatabase && database.Enabled;
+                HashSet<string> selected = new HashSet<string>(Local.Options.SelectedFolders ?? new string[0], StringComparer.OrdinalIgnoreCase);
+                database.Checked = Local.Options.UseDatabase && database.Enabled;
                 // Database and folders are exclusive: folders are restored only when the database
                 // is not selected.
                 foreach (CheckBox check in folderChecks) check.Checked = !database.Checked && selected.Contains(((FolderSource)check.Tag).Name);
@@ -162,7 +162,7 @@ namespace MagicFinder
             finally { switching = false; }
             SetSourceTypes();
         }
-        void Init15()
+        void InitHandlers()
         {
             // KeyPreview lets Ctrl+Shift+R reach the form before the focused control handles it.
             KeyPreview = true;
@@ -174,7 +174,7 @@ namespace MagicFinder
             LoadOrderLayout();
             FormClosing += delegate { SaveLayout(tasks, "tasks"); SaveOrderLayout(); };
             FormClosed += delegate { activeTimer.Dispose(); categoryHeadingFont.Dispose(); subcategoryFont.Dispose(); supplierFont.Dispose(); sourceRegular.Dispose(); sourceBold.Dispose(); linkTileFont.Dispose(); linkTip.Dispose(); orderCopyMenu.Dispose(); };
-            activeTimer.Tick += delegate { PingActive(); }; activeTimer.Start(); Init16(); linksPage.Resize += delegate { ReloadLinks(); };
+            activeTimer.Tick += delegate { PingActive(); }; activeTimer.Start(); InitReminders(); linksPage.Resize += delegate { ReloadLinks(); };
         }
         void OpenTarget(string target)
         {
@@ -182,8 +182,8 @@ namespace MagicFinder
             bool web = target.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || target.StartsWith("http://", StringComparison.OrdinalIgnoreCase);
             // Web addresses use the Web choice and .pdf files use the Pdf choice. Anything else
             // uses the system default.
-            string choice = web ? Local15.Options.Web : Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? Local15.Options.Pdf : "System default";
-            string app = Local15.App(choice);
+            string choice = web ? Local.Options.Web : Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? Local.Options.Pdf : "System default";
+            string app = Local.App(choice);
             // No configured application, so the shell opens the target with its default handler.
             if (app == null) { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); return; }
             // Checked only when the target becomes a quoted argument. A quote or control character
@@ -205,8 +205,8 @@ namespace MagicFinder
         void SaveLayout(ListView v, string name)
         {
             if (layoutLoading) return;
-            Local15.Options.Views[name] = new View15 { Widths = v.Columns.Cast<ColumnHeader>().Select(c => c.Width).ToArray(), Order = v.Columns.Cast<ColumnHeader>().Select(c => c.DisplayIndex).ToArray() };
-            try { Local15.Save(); }
+            Local.Options.Views[name] = new ColumnLayout { Widths = v.Columns.Cast<ColumnHeader>().Select(c => c.Width).ToArray(), Order = v.Columns.Cast<ColumnHeader>().Select(c => c.DisplayIndex).ToArray() };
+            try { Local.Save(); }
             catch (Exception e) { DiagnosticLog.Error("layout_save", e); }
         }
         void LoadLayout(ListView v, string name)
@@ -214,11 +214,11 @@ namespace MagicFinder
             layoutLoading = true;
             try
             {
-                View15 layout;
+                ColumnLayout layout;
                 // A stored layout is applied only if it has one width and one position per column
                 // and the positions are a permutation of 0..n-1. For 3 columns, {2,0,1} is applied
                 // and {0,0,1} is ignored. Widths are clamped to 0..2000.
-                if (Local15.Options.Views.TryGetValue(name, out layout) && layout.Widths != null && layout.Order != null && layout.Widths.Length == v.Columns.Count && layout.Order.Length == v.Columns.Count && layout.Order.OrderBy(x => x).SequenceEqual(Enumerable.Range(0, v.Columns.Count))) for (int i = 0; i < v.Columns.Count; i++) { v.Columns[i].Width = Math.Max(0, Math.Min(2000, layout.Widths[i])); v.Columns[i].DisplayIndex = layout.Order[i]; }
+                if (Local.Options.Views.TryGetValue(name, out layout) && layout.Widths != null && layout.Order != null && layout.Widths.Length == v.Columns.Count && layout.Order.Length == v.Columns.Count && layout.Order.OrderBy(x => x).SequenceEqual(Enumerable.Range(0, v.Columns.Count))) for (int i = 0; i < v.Columns.Count; i++) { v.Columns[i].Width = Math.Max(0, Math.Min(2000, layout.Widths[i])); v.Columns[i].DisplayIndex = layout.Order[i]; }
             }
             finally { layoutLoading = false; }
         }
@@ -244,12 +244,12 @@ namespace MagicFinder
         /// Only a left click on sub-item 1, the supplier column, opens the order's link. Errors are
         /// shown in a message box.
         /// </summary>
-        void OrderClick(object sender, MouseEventArgs e) { if (e.Button != MouseButtons.Left) return; ListViewHitTestInfo h = orders.HitTest(e.Location); if (h.Item == null || h.SubItem == null || h.Item.SubItems.IndexOf(h.SubItem) != 1) return; OrderItem o = h.Item.Tag as OrderItem; if (o == null || string.IsNullOrEmpty(o.link)) return; try { OpenTarget(Local15.Resolve(o.link)); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Open link"); } }
+        void OrderClick(object sender, MouseEventArgs e) { if (e.Button != MouseButtons.Left) return; ListViewHitTestInfo h = orders.HitTest(e.Location); if (h.Item == null || h.SubItem == null || h.Item.SubItems.IndexOf(h.SubItem) != 1) return; OrderItem o = h.Item.Tag as OrderItem; if (o == null || string.IsNullOrEmpty(o.link)) return; try { OpenTarget(Local.Resolve(o.link)); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Open link"); } }
         /// <summary>
         /// A hidden entry hides that category and everything below it, ignoring case. "Tools" hides
         /// "tools/drills" but not "Toolset".
         /// </summary>
-        bool CategoryVisible(string cat) { bool shown = !Local15.Options.Hidden.Any(x => cat.Equals(x, StringComparison.OrdinalIgnoreCase) || cat.StartsWith(x + "/", StringComparison.OrdinalIgnoreCase)); return shown; }
+        bool CategoryVisible(string cat) { bool shown = !Local.Options.Hidden.Any(x => cat.Equals(x, StringComparison.OrdinalIgnoreCase) || cat.StartsWith(x + "/", StringComparison.OrdinalIgnoreCase)); return shown; }
         /// <summary>
         /// A null category is stored as an empty string. Write errors propagate to the caller.
         /// </summary>

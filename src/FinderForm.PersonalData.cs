@@ -17,19 +17,19 @@ namespace MagicFinder {
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add(Favorite(item) ? "Unpin from Favorites" : "Pin to Favorites", null, delegate { ToggleFavorite(item); });
             menu.Items.Add("Copy link", null, delegate {
-                try { Clipboard.SetText(Local15.Resolve(item.target)); }
+                try { Clipboard.SetText(Local.Resolve(item.target)); }
                 catch (Exception ex) { MessageBox.Show(this, ex.Message); }
             });
             ToolStripItem copy = null;
             if (DeskFiles.ValidPath(item.target)) {
                 copy = menu.Items.Add("Copy file", null, delegate {
-                    try { Clipboard.SetDataObject(FileData(new[] { Local15.Resolve(item.target) }), true); }
+                    try { Clipboard.SetDataObject(FileData(new[] { Local.Resolve(item.target) }), true); }
                     catch (Exception ex) { MessageBox.Show(this, ex.Message); }
                 });
             }
             // Recomputed on every opening because the target file can appear or vanish after the
             // tile is built.
-            menu.Opening += delegate { if (copy != null) copy.Enabled = File.Exists(Local15.Resolve(item.target)); };
+            menu.Opening += delegate { if (copy != null) copy.Enabled = File.Exists(Local.Resolve(item.target)); };
             if (personal.Contains(item)) {
                 menu.Items.Add("Edit", null, delegate { LinkAction("Edit", item); });
                 menu.Items.Add("Remove", null, delegate { LinkAction("Remove", item); });
@@ -48,7 +48,7 @@ namespace MagicFinder {
                 while (tiles.Controls.Count > 0) tiles.Controls[0].Dispose();
                 DeskLink[] all = AllLinks().ToArray();
                 // Favorites follow their order in the saved Favorites list.
-                DeskLink[] favoriteLinks = all.Where(Favorite).OrderBy(l => Local15.Options.Favorites.IndexOf(FavoriteKey(l))).ToArray();
+                DeskLink[] favoriteLinks = all.Where(Favorite).OrderBy(l => Local.Options.Favorites.IndexOf(FavoriteKey(l))).ToArray();
                 if (favoriteLinks.Length > 0) {
                     tiles.Controls.Add(new Label { Text = "Favorites", AutoSize = true, Font = categoryHeadingFont,
                         Margin = new Padding(5, 12, 4, 5) });
@@ -85,7 +85,7 @@ namespace MagicFinder {
             }
             // A serialize/deserialize round trip makes a separate copy, so blanking CompanyRoot
             // does not change the live options.
-            Options15 options = Gate.J().Deserialize<Options15>(Gate.J().Serialize(Local15.Options));
+            Options options = Gate.J().Deserialize<Options>(Gate.J().Serialize(Local.Options));
             options.CompanyRoot = "";
             files["ui.json"] = Gate.J().Serialize(options);
             // The limit counts UTF-8 bytes of the whole serialized dictionary, not the file count.

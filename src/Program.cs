@@ -33,7 +33,7 @@ namespace MagicFinder {
                 if (!created) return;
                 DiagnosticLog.Start(null);
                 try {
-                    Local15.Prepare(null);
+                    Local.Prepare(null);
                     if (!Gate.Start()) return;
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
@@ -121,17 +121,17 @@ namespace MagicFinder {
         internal static bool Decide(Func<DeskSnapshot> cached, Func<DeskSnapshot> online) { try { Initial = cached(); if (Initial != null) return true; Initial = online(); if (Initial.status == "active") return true; DiagnosticLog.Write("license_start " + Initial.status); }
             catch (Exception e) { DiagnosticLog.Error("license_start", e); StartupDiagnostics.Save(Last + Environment.NewLine + "Gate error: " + StartupDiagnostics.Describe(e)); } return false; }
     }
-    public class View15 { public int[] Widths { get; set; } public int[] Order { get; set; } }
-    public class Options15 { public string[] SelectedFolders { get; set; } public bool UseDatabase { get; set; } public int StartTab { get; set; } public string Web { get; set; } public string Pdf { get; set; } public string CompanyRoot { get; set; } public Dictionary<string, List<LinkPlacement>> LinkLayouts { get; set; }
-        public List<string> Favorites { get; set; } public List<string> Categories { get; set; } public List<string> Hidden { get; set; } public Dictionary<string, View15> Views { get; set; }
-        public Options15() { SelectedFolders = new string[0]; UseDatabase = true; Web = Pdf = "System default"; CompanyRoot = ""; LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); Favorites = new List<string>(); Categories = new List<string>(); Hidden = new List<string>(); Views = new Dictionary<string, View15>(); } }
-    public static class Local15 {
-        public static Options15 Options = Load();
+    public class ColumnLayout { public int[] Widths { get; set; } public int[] Order { get; set; } }
+    public class Options { public string[] SelectedFolders { get; set; } public bool UseDatabase { get; set; } public int StartTab { get; set; } public string Web { get; set; } public string Pdf { get; set; } public string CompanyRoot { get; set; } public Dictionary<string, List<LinkPlacement>> LinkLayouts { get; set; }
+        public List<string> Favorites { get; set; } public List<string> Categories { get; set; } public List<string> Hidden { get; set; } public Dictionary<string, ColumnLayout> Views { get; set; }
+        public Options() { SelectedFolders = new string[0]; UseDatabase = true; Web = Pdf = "System default"; CompanyRoot = ""; LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); Favorites = new List<string>(); Categories = new List<string>(); Hidden = new List<string>(); Views = new Dictionary<string, ColumnLayout>(); } }
+    public static class Local {
+        public static Options Options = Load();
         /// <summary>
         /// A missing file yields defaults. If Categories, Hidden or Views is null, or anything
         /// throws, all settings fall back to defaults. Only a null Favorites is repaired in place.
         /// </summary>
-        public static Options15 Load() { try { string p = Path.Combine(DeskFiles.Root, "ui.json"); Options15 o = File.Exists(p) ? Gate.J().Deserialize<Options15>(File.ReadAllText(p)) : new Options15(); if (o == null || o.Categories == null || o.Hidden == null || o.Views == null) throw new IOException(); if (o.Favorites == null) o.Favorites = new List<string>(); LinkLayouts17.Validate(o); return o; } catch { return new Options15(); } }
+        public static Options Load() { try { string p = Path.Combine(DeskFiles.Root, "ui.json"); Options o = File.Exists(p) ? Gate.J().Deserialize<Options>(File.ReadAllText(p)) : new Options(); if (o == null || o.Categories == null || o.Hidden == null || o.Views == null) throw new IOException(); if (o.Favorites == null) o.Favorites = new List<string>(); LinkLayouts.Validate(o); return o; } catch { return new Options(); } }
         public static void Save() { DeskFiles.Store("ui.json", Encoding.UTF8.GetBytes(Gate.J().Serialize(Options))); }
         public static void Prepare(string legacyRoot = null) {
             string oldRoot = legacyRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MagicFinder");
@@ -201,7 +201,7 @@ namespace MagicFinder {
         /// Last is reset so the report holds only this run. The identity file path is always
         /// prepended.
         /// </summary>
-        public static LicenseTestResult Run() { Gate.Last = ""; LicenseTestResult r = new LicenseTestResult(); try { Local15.Prepare(); DeskSnapshot s = Gate.Online(); r.Success = true; r.Status = s.status; r.Summary = s.status == "active" ? "ACTIVE - Signed license verified and saved." : s.status.ToUpperInvariant() + " - Main window cannot start. Review this installation in the admin panel."; r.Report = Gate.Last + Environment.NewLine + "Signed lease: " + (s.status == "active" ? "verified" : "not issued"); }
+        public static LicenseTestResult Run() { Gate.Last = ""; LicenseTestResult r = new LicenseTestResult(); try { Local.Prepare(); DeskSnapshot s = Gate.Online(); r.Success = true; r.Status = s.status; r.Summary = s.status == "active" ? "ACTIVE - Signed license verified and saved." : s.status.ToUpperInvariant() + " - Main window cannot start. Review this installation in the admin panel."; r.Report = Gate.Last + Environment.NewLine + "Signed lease: " + (s.status == "active" ? "verified" : "not issued"); }
             catch (Exception e) { r.Summary = "FAILED - See the detailed report below."; r.Report = Gate.Last + Environment.NewLine + Describe(e); } r.Report = "Identity file: " + LicenseIdentity.DefaultPath + Environment.NewLine + r.Report; Save(r.Report); return r; }
         public static void Show() { DiagnosticLog.Start(null); using (LicenseTestForm f = new LicenseTestForm()) Application.Run(f); }
     }
@@ -213,5 +213,5 @@ namespace MagicFinder {
     /// Caps: 500 layouts, keys of 220 characters, 2000 placements per layout and placement keys of
     /// 2300 characters. A null dictionary becomes empty instead of failing.
     /// </summary>
-    public static class LinkLayouts17 { public static void Validate(Options15 o) { if (o.LinkLayouts == null) o.LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); if (o.LinkLayouts.Count > 500 || o.LinkLayouts.Any(p => p.Key.Length > 220 || p.Value == null || p.Value.Count > 2000 || p.Value.Any(x => x == null || x.Key == null || x.Key.Length > 2300))) throw new IOException("Invalid link layout."); } }
+    public static class LinkLayouts { public static void Validate(Options o) { if (o.LinkLayouts == null) o.LinkLayouts = new Dictionary<string, List<LinkPlacement>>(); if (o.LinkLayouts.Count > 500 || o.LinkLayouts.Any(p => p.Key.Length > 220 || p.Value == null || p.Value.Count > 2000 || p.Value.Any(x => x == null || x.Key == null || x.Key.Length > 2300))) throw new IOException("Invalid link layout."); } }
 }

@@ -19,7 +19,7 @@ namespace MagicFinder.Tests {
             string dir = Path.Combine(Path.GetTempPath(), "magicdesk-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             DeskFiles.Root = dir; Preferences.FilePath = Path.Combine(dir, "settings.xml");
-            DiagnosticLog.Start(Path.Combine(dir, "Logs")); Local15.Options = Local15.Load();
+            DiagnosticLog.Start(Path.Combine(dir, "Logs")); Local.Options = Local.Load();
             return dir;
         }
         public static DeskSnapshot Snapshot(string database = @"\\srv\share\db.txt") {

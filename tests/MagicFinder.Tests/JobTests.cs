@@ -18,7 +18,7 @@ namespace MagicFinder.Tests {
         public void PlainStartMigratesIdentityAndGateRefuses() {
             string dir = Desk.Fresh(), legacy = Path.Combine(dir, "legacy");
             string id = LicenseIdentity.LoadOrCreate(Path.Combine(legacy, "license-test.dat")).Id;
-            Local15.Prepare(legacy);
+            Local.Prepare(legacy);
             Assert.Equal(id, LicenseIdentity.LoadOrCreate(LicenseIdentity.DefaultPath).Id);
             Assert.False(Gate.Start());
             string report = File.ReadAllText(Path.Combine(dir, "startup-diagnostic.txt"));
@@ -40,7 +40,7 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void MainWindowPacksLicensedTabsAndOpensStartTab() {
-            Desk.Fresh(); Local15.Options.StartTab = 2;
+            Desk.Fresh(); Local.Options.StartTab = 2;
             DeskSnapshot s = Desk.Snapshot(); s.desk.links = false;
             using (FinderForm f = Desk.Open(s)) {
                 Assert.False(Desk.Get<Button>(f, "tabLinks").Visible);
@@ -55,7 +55,7 @@ namespace MagicFinder.Tests {
         static string Database(string dir, params string[] names) {
             foreach (string n in names) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, n))); File.WriteAllText(Path.Combine(dir, n), n); }
             File.WriteAllLines(Path.Combine(dir, "db.txt"), names.Select(n => Desk.Unc(Path.Combine(dir, n))).Concat(new[] { "", Desk.Unc(Path.Combine(dir, names[0])) }));
-            Local15.Options.CompanyRoot = dir;
+            Local.Options.CompanyRoot = dir;
             return @"%CompanyRoot%\db.txt";
         }
 
@@ -97,13 +97,13 @@ namespace MagicFinder.Tests {
                 Assert.True(Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked);
                 Desk.Get<CheckBox>(f, "database").Checked = true;
                 Assert.False(Desk.Get<List<CheckBox>>(f, "folderChecks")[0].Checked);
-                Assert.True(Local15.Options.UseDatabase);
+                Assert.True(Local.Options.UseDatabase);
             }
         }
 
         [Fact]
         public void ResultsSortShowBadgesOpenAndCopy() {
-            string dir = Desk.Fresh(); Local15.Options.Pdf = "Chrome";
+            string dir = Desk.Fresh(); Local.Options.Pdf = "Chrome";
             Preferences all = new Preferences(); all.FileTypes.ForEach(t => t.Selected = t.Pattern == "*"); all.Save();
             using (FinderForm f = Searched(dir, "part")) {
                 DataGridView grid = f.Grid;
@@ -132,7 +132,7 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void LinksPinOpenAddAndSurviveReload() {
-            string dir = Desk.Fresh(); Local15.Options.Web = "Chrome";
+            string dir = Desk.Fresh(); Local.Options.Web = "Chrome";
             using (FinderForm f = Desk.Open()) {
                 Desk.Get<Button>(f, "tabLinks").PerformClick();
                 FlowLayoutPanel tiles = Desk.Get<FlowLayoutPanel>(f, "tiles");
@@ -164,8 +164,8 @@ namespace MagicFinder.Tests {
                     ("Link categories", d => list(d).SelectedItem = "Jigs/Drills", "Move down"),
                     ("Link categories", d => list(d).SelectedItem = "Jigs/Drills", "Hide / show"), ("Link categories", null, "Close")))
                     Desk.Button(f, "Categories").PerformClick();
-                Assert.Equal(new[] { "Websites", "Jigs/Drills" }, Local15.Options.Categories.Take(2));
-                Assert.Equal(new[] { "Jigs/Drills" }, Local15.Options.Hidden);
+                Assert.Equal(new[] { "Websites", "Jigs/Drills" }, Local.Options.Categories.Take(2));
+                Assert.Equal(new[] { "Jigs/Drills" }, Local.Options.Hidden);
                 Assert.DoesNotContain("Drills", Desk.Get<FlowLayoutPanel>(f, "tiles").Controls.Cast<Control>().Select(c => c.Text));
             }
         }
@@ -180,7 +180,7 @@ namespace MagicFinder.Tests {
                 using (Desk.Answer(("Arrange links", d => Desk.Find<ListBox>(d, l => true).SelectedIndex = 1, "Move up"),
                     ("Arrange links", null, "Start new row"), ("Arrange links", null, "Save")))
                     Desk.Button(f, "Arrange links").PerformClick();
-                List<LinkPlacement> plan = Local15.Options.LinkLayouts["CATEGORY:WEBSITES"];
+                List<LinkPlacement> plan = Local.Options.LinkLayouts["CATEGORY:WEBSITES"];
                 Assert.Equal(new[] { "Wiki", "Intranet" }, plan.Select(p => p.Key.Split('\n')[0]));
                 Assert.True(plan[0].NewRow);
                 FlowLayoutPanel tiles = Desk.Get<FlowLayoutPanel>(f, "tiles");
@@ -215,7 +215,7 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void OrdersAddEditOrderRestoreDeleteOpenAndCopy() {
-            Desk.Fresh(); Local15.Options.Web = "Chrome";
+            Desk.Fresh(); Local.Options.Web = "Chrome";
             using (FinderForm f = Desk.Open()) {
                 Desk.Get<Button>(f, "orderTab").PerformClick();
                 ListView orders = Desk.Get<ListView>(f, "orders");
@@ -305,7 +305,7 @@ namespace MagicFinder.Tests {
                     Desk.Get<Button>(f, "settings").PerformClick();
                 Assert.Equal("Light", Preferences.Load("").Theme);
                 Assert.True(Preferences.Load("").SearchFullPath);
-                Assert.Equal(3, Local15.Options.StartTab);
+                Assert.Equal(3, Local.Options.StartTab);
                 Assert.Equal(ColorTranslator.FromHtml("#F0F2F5"), f.BackColor);
             }
         }
@@ -325,7 +325,7 @@ namespace MagicFinder.Tests {
                 FinderForm.RestorePersonalData(FinderForm.ReadBackupFile(file));
                 Assert.Equal(saved, File.ReadAllText(links));
                 File.Delete(links);
-                FinderForm.RestorePersonalData((Dictionary<string, object>)Local15.Request("api/backup", new Dictionary<string, object> { { "op", "get" } })["files"]);
+                FinderForm.RestorePersonalData((Dictionary<string, object>)Local.Request("api/backup", new Dictionary<string, object> { { "op", "get" } })["files"]);
                 Assert.Equal(saved, File.ReadAllText(links));
                 Assert.Contains(Directory.GetFiles(dir, "links.xml", SearchOption.AllDirectories), p => p.Contains("BeforeRestore-") && File.ReadAllText(p) == "<links />");
             }
@@ -344,7 +344,7 @@ namespace MagicFinder.Tests {
                 ("Magic Desk diagnostics", null, "Save report..."), ("Save As", d => Desk.Find<ComboBox>(d, c => c.Text.EndsWith(".txt")).Text = denied, "Save"),
                 ("", d => refused = Desk.Get<string>(d, "msgbox_text"), "OK"), ("Magic Desk diagnostics", null, "Close"))) {
                 Desk.Call(f, "Diagnostics");
-                Assert.Equal(dir, Local15.Options.CompanyRoot);
+                Assert.Equal(dir, Local.Options.CompanyRoot);
                 Assert.StartsWith("Database: OK", located);
                 Assert.Contains("Projects: Unavailable", located);
                 Assert.Contains("status: active", File.ReadAllText(report));

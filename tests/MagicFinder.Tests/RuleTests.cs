@@ -153,7 +153,7 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void BackupsRefuseBadDataAndRestoreExactly() {
-            string dir = Desk.Fresh(); Local15.Options.CompanyRoot = "/here";
+            string dir = Desk.Fresh(); Local.Options.CompanyRoot = "/here";
             Func<string, string, string> refused = (name, text) => Message(() => FinderForm.ValidateBackup(new Dictionary<string, object> { { name, text } }));
             Assert.Equal("Unknown backup file.", refused("other.txt", ""));
             Assert.Equal("Invalid backup data.", refused("notes.xml", new string(' ', 400001)));
@@ -164,9 +164,9 @@ namespace MagicFinder.Tests {
             Assert.Equal("Invalid reminder date.", refused("notes.xml", "<notes><task name='t' priority='5' added='2026-01-01T00:00:00Z' due='soon'/></notes>"));
             Assert.Equal("Invalid UI backup.", refused("ui.json", "{\"Hidden\":null}"));
             Assert.Null(refused("settings.xml", "<MagicFinder/>"));
-            var files = new Dictionary<string, object> { { "ui.json", Gate.J().Serialize(new Options15 { CompanyRoot = "/there" }) }, { "links.xml", "<links/>" } };
+            var files = new Dictionary<string, object> { { "ui.json", Gate.J().Serialize(new Options { CompanyRoot = "/there" }) }, { "links.xml", "<links/>" } };
             FinderForm.ValidateBackup(files);
-            Assert.Equal("/here", Gate.J().Deserialize<Options15>((string)files["ui.json"]).CompanyRoot);
+            Assert.Equal("/here", Gate.J().Deserialize<Options>((string)files["ui.json"]).CompanyRoot);
             string file = Path.Combine(dir, "b.magicdesk");
             File.WriteAllText(file, Gate.J().Serialize(new BackupEnvelope { version = 2, files = files }));
             Assert.Equal("Unsupported backup format.", Message(() => FinderForm.ReadBackupFile(file)));
@@ -193,12 +193,12 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void OrderViewsUpgradeToEightColumns() {
-            View15 v = FinderForm.UpgradeOrderView(new View15 { Widths = new[] { 10, 11, 12, 13, 14, 15, 16 }, Order = new[] { 0, 1, 2, 3, 4, 5, 6 } });
+            ColumnLayout v = FinderForm.UpgradeOrderView(new ColumnLayout { Widths = new[] { 10, 11, 12, 13, 14, 15, 16 }, Order = new[] { 0, 1, 2, 3, 4, 5, 6 } });
             Assert.Equal(new[] { 10, 11, 150, 13, 12, 14, 15, 16 }, v.Widths);
             Assert.Equal(new[] { 0, 1, 2, 4, 3, 5, 6, 7 }, v.Order);
-            v = FinderForm.UpgradeOrderView(new View15 { Widths = new[] { 10, 11, 12, 13, 14, 15, 16 }, Order = new[] { 6, 0, 1, 2, 3, 4, 5 } });
+            v = FinderForm.UpgradeOrderView(new ColumnLayout { Widths = new[] { 10, 11, 12, 13, 14, 15, 16 }, Order = new[] { 6, 0, 1, 2, 3, 4, 5 } });
             Assert.Equal(new[] { 6, 0, 7, 2, 1, 3, 4, 5 }, v.Order);
-            View15 damaged = new View15 { Widths = new int[7], Order = new[] { 0, 0, 1, 2, 3, 4, 5 } };
+            ColumnLayout damaged = new ColumnLayout { Widths = new int[7], Order = new[] { 0, 0, 1, 2, 3, 4, 5 } };
             Assert.Same(damaged, FinderForm.UpgradeOrderView(damaged));
         }
 
@@ -235,14 +235,14 @@ namespace MagicFinder.Tests {
 
         [Fact]
         public void LinkLayoutsAreCapped() {
-            Options15 o = new Options15 { LinkLayouts = null };
-            LinkLayouts17.Validate(o); Assert.Empty(o.LinkLayouts);
+            Options o = new Options { LinkLayouts = null };
+            LinkLayouts.Validate(o); Assert.Empty(o.LinkLayouts);
             o.LinkLayouts = Enumerable.Range(0, 501).ToDictionary(i => "k" + i, i => new List<LinkPlacement>());
-            Assert.Equal("Invalid link layout.", Message(() => LinkLayouts17.Validate(o)));
+            Assert.Equal("Invalid link layout.", Message(() => LinkLayouts.Validate(o)));
             o.LinkLayouts = new Dictionary<string, List<LinkPlacement>> { { new string('k', 221), new List<LinkPlacement>() } };
-            Assert.NotNull(Message(() => LinkLayouts17.Validate(o)));
+            Assert.NotNull(Message(() => LinkLayouts.Validate(o)));
             o.LinkLayouts = new Dictionary<string, List<LinkPlacement>> { { "k", new List<LinkPlacement> { null } } };
-            Assert.NotNull(Message(() => LinkLayouts17.Validate(o)));
+            Assert.NotNull(Message(() => LinkLayouts.Validate(o)));
         }
 
         [Fact]
@@ -251,16 +251,16 @@ namespace MagicFinder.Tests {
             string profile = Environment.GetEnvironmentVariable("USERPROFILE"), onedrive = Environment.GetEnvironmentVariable("OneDriveCommercial");
             try {
                 Environment.SetEnvironmentVariable("OneDriveCommercial", null);
-                Assert.Equal("", Local15.Resolve(@"%CompanyRoot%\Docs"));
+                Assert.Equal("", Local.Resolve(@"%CompanyRoot%\Docs"));
                 Environment.SetEnvironmentVariable("OneDriveCommercial", @"D:\Sync");
-                Assert.Equal(@"D:\Sync\Docs", Local15.Resolve(@"%CompanyRoot%\Docs"));
-                Local15.Options.CompanyRoot = @"C:\Co\";
-                Assert.Equal(@"C:\Co\Docs", Local15.Resolve(@"%companyroot%\Docs"));
+                Assert.Equal(@"D:\Sync\Docs", Local.Resolve(@"%CompanyRoot%\Docs"));
+                Local.Options.CompanyRoot = @"C:\Co\";
+                Assert.Equal(@"C:\Co\Docs", Local.Resolve(@"%companyroot%\Docs"));
                 Environment.SetEnvironmentVariable("USERPROFILE", @"C:\Users\ann");
-                Assert.Equal(@"C:\Users\ann\Docs", Local15.Resolve(@"%USERPROFILE%\Docs"));
+                Assert.Equal(@"C:\Users\ann\Docs", Local.Resolve(@"%USERPROFILE%\Docs"));
                 Environment.SetEnvironmentVariable("USERPROFILE", null);
-                Assert.Equal("Unavailable on this computer (%USERPROFILE%)", Local15.Resolve(@"%USERPROFILE%\Docs"));
-                Assert.Equal(@"\\srv\share", Local15.Resolve(@"\\srv\share"));
+                Assert.Equal("Unavailable on this computer (%USERPROFILE%)", Local.Resolve(@"%USERPROFILE%\Docs"));
+                Assert.Equal(@"\\srv\share", Local.Resolve(@"\\srv\share"));
             } finally { Environment.SetEnvironmentVariable("USERPROFILE", profile); Environment.SetEnvironmentVariable("OneDriveCommercial", onedrive); }
         }
     }

@@ -173,28 +173,28 @@ Local.Options.LinkLayouts=staged;LinkLayouts.Validate(Local.Options);Local.Save(
 }catch(Exception x){Local.Options.LinkLayouts=before;MessageBox.Show(d,x.Message,"Arrange links");}},95));
 bar.Controls.Add(Btn("Cancel",delegate{d.Close();},95));
 choice.SelectedIndex=0;ApplyTheme(d);d.ShowDialog(this);}}
-void eq(object _x,EventArgs _x1){ShowSettings();}
-void er(object _x,EventArgs _x1){LayoutSources();}
-void es(object _x,EventArgs _x1){SelectSource(database);}
-void et(object _x,EventArgs _x1){StartSearch();}
+void settings_Click(object sender,EventArgs e){ShowSettings();}
+void sourcePanel_Resize(object sender,EventArgs e){LayoutSources();}
+void database_CheckedChanged(object sender,EventArgs e){SelectSource(database);}
+void search_Click(object sender,EventArgs e){StartSearch();}
 /// <summary>
 /// Column 0 does not sort, and sorting is blocked while a scan runs.
 /// </summary>
-void eu(object sender,DataGridViewCellMouseEventArgs e){if(e.ColumnIndex>0&&scan==null)SortResults(e.ColumnIndex);}
-void ev(object s,DataGridViewCellValueEventArgs e){
+void Grid_ColumnHeaderMouseClick(object sender,DataGridViewCellMouseEventArgs e){if(e.ColumnIndex>0&&scan==null)SortResults(e.ColumnIndex);}
+void Grid_CellValueNeeded(object s,DataGridViewCellValueEventArgs e){
 // Values can be requested for rows beyond the current results.
 if(e.RowIndex>=Rows.Count)return;
 var r=Rows[e.RowIndex];e.Value=e.ColumnIndex==0?images["folder"]:e.ColumnIndex==1?GetBadge(r.Path):e.ColumnIndex==2?r.Name:r.Path;}
-void ew(object s,DataGridViewCellToolTipTextNeededEventArgs e){
+void Grid_CellToolTipTextNeeded(object s,DataGridViewCellToolTipTextNeededEventArgs e){
 if(e.RowIndex<0||e.RowIndex>=Rows.Count)return;
 e.ToolTipText=e.ColumnIndex==0?"Open containing folder":e.ColumnIndex==1?BadgeDescription(Rows[e.RowIndex].Path):Rows[e.RowIndex].Path;}
-void ex(object s,DataGridViewCellMouseEventArgs e){
+void Grid_CellMouseClick(object s,DataGridViewCellMouseEventArgs e){
 if(e.RowIndex<0||e.Button!=MouseButtons.Left)return;
 if(e.ColumnIndex==0){OpenFolder(Rows[e.RowIndex].Path);return;}
 if(e.ColumnIndex==1)OpenFile(Rows[e.RowIndex].Path);}
-void ey(object _x2,EventArgs _x3){CopyFiles();}
-void ez(object _x4,EventArgs _x5){CopyLinks();}
-void fa(object s,MouseEventArgs e){
+void copyFiles_Click(object sender,EventArgs e){CopyFiles();}
+void copyPaths_Click(object sender,EventArgs e){CopyLinks();}
+void Grid_MouseDown(object s,MouseEventArgs e){
 dragReady=false;
 var hit=Grid.HitTest(e.X,e.Y);
 if(hit.RowIndex<0)return;
@@ -204,8 +204,8 @@ if(!Grid.Rows[hit.RowIndex].Selected){Grid.ClearSelection();Grid.Rows[hit.RowInd
 menu.Show(Grid,e.Location);
 }
 if(e.Button==MouseButtons.Left&&IsDragColumn(hit.ColumnIndex)){dragStart=e.Location;dragReady=true;}}
-void fb(object _x6,MouseEventArgs _x7){dragReady=false;}
-void fc(object s,MouseEventArgs e){
+void Grid_MouseUp(object sender,MouseEventArgs e){dragReady=false;}
+void Grid_MouseMove(object s,MouseEventArgs e){
 if(!dragReady||e.Button!=MouseButtons.Left)return;
 if(Math.Abs(e.X-dragStart.X)<SystemInformation.DragSize.Width/2 && Math.Abs(e.Y-dragStart.Y)<SystemInformation.DragSize.Height/2)return;
 dragReady=false;
@@ -213,20 +213,20 @@ dragReady=false;
 try{var data=FileData(SelectedPaths());if(data!=null)Grid.DoDragDrop(data,DragDropEffects.Copy);}
 catch(Exception ex){DiagnosticLog.Error("drag",ex);status.Text=ex.Message;}
 }
-void fd(object s,KeyEventArgs e){if(e.Control&&e.KeyCode==Keys.C){CopyFiles();e.Handled=true;}}
-void fe(object _x8,EventArgs _x9){Drain();}
-void ff(object _x10,EventArgs _x11){LayoutSources();LoadDesk();}
-void fg(object _x12,EventArgs _x13){
+void Grid_KeyDown(object s,KeyEventArgs e){if(e.Control&&e.KeyCode==Keys.C){CopyFiles();e.Handled=true;}}
+void timer_Tick(object sender,EventArgs e){Drain();}
+void FinderForm_Shown(object sender,EventArgs e){LayoutSources();LoadDesk();}
+void status_TextChanged(object sender,EventArgs e){
 if(Pref.Theme=="Sepia")status.ForeColor=Hex(status.Text.StartsWith("Unable")||status.Text.StartsWith("Search incomplete")||status.Text.Contains("unavailable")?"#8C4500":"#6B5A44");}
 /// <summary>
 /// Stops the running scan and the timer so neither acts on a closing form.
 /// </summary>
-void fh(object _x14,FormClosingEventArgs _x15){if(scan!=null)scan.Cancel=true;timer.Stop();}
-static void fi(object sender,FormClosedEventArgs e){DiagnosticLog.Write("normal_close "+e.CloseReason);}
+void FinderForm_FormClosing(object sender,FormClosingEventArgs e){if(scan!=null)scan.Cancel=true;timer.Stop();}
+static void FinderForm_FormClosed(object sender,FormClosedEventArgs e){DiagnosticLog.Write("normal_close "+e.CloseReason);}
 
-static DeskSnapshot gk(){return Gate.Online();}
+static DeskSnapshot OnlineSnapshot(){return Gate.Online();}
 static readonly string[] BackupNames={"settings.xml","ui.json","links.xml","categories.xml","notes.xml"};
-static string hs(OrderItem x){return x.supplier;}
+static string SupplierOf(OrderItem x){return x.supplier;}
 string SupplierListRequest(){return OrderRequest(new Dictionary<string,object>{{"op","suppliers"},{"team",snapshot.desk.team}});}
 class ArrangeScope{
 public string Key;public string Name;public DeskLink[] Links;

@@ -160,13 +160,13 @@ namespace MagicFinder
             Grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Path", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, SortMode = DataGridViewColumnSortMode.Programmatic });
             status.SetBounds(24, 644, 760, 24); status.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             footer.Text = "Magic Desk Rev 0.17"; footer.TextAlign = ContentAlignment.MiddleRight; footer.SetBounds(796, 644, 280, 24); footer.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            menu.Items.Add("Copy files", null, ey); menu.Items.Add("Copy paths", null, ez);
+            menu.Items.Add("Copy files", null, copyFiles_Click); menu.Items.Add("Copy paths", null, copyPaths_Click);
             Controls.AddRange(new Control[] { title, settings, query, typesButton, search, sourcePanel, Grid, status, footer });
 
-            settings.Click += eq; sourcePanel.Resize += er; database.CheckedChanged += es; search.Click += et;
-            Grid.ColumnHeaderMouseClick += eu; Grid.CellValueNeeded += ev; Grid.CellToolTipTextNeeded += ew; Grid.CellMouseClick += ex;
-            Grid.MouseDown += fa; Grid.MouseUp += fb; Grid.MouseMove += fc; Grid.KeyDown += fd;
-            timer.Tick += fe; Shown += ff; status.TextChanged += fg; FormClosing += fh; FormClosed += fi;
+            settings.Click += settings_Click; sourcePanel.Resize += sourcePanel_Resize; database.CheckedChanged += database_CheckedChanged; search.Click += search_Click;
+            Grid.ColumnHeaderMouseClick += Grid_ColumnHeaderMouseClick; Grid.CellValueNeeded += Grid_CellValueNeeded; Grid.CellToolTipTextNeeded += Grid_CellToolTipTextNeeded; Grid.CellMouseClick += Grid_CellMouseClick;
+            Grid.MouseDown += Grid_MouseDown; Grid.MouseUp += Grid_MouseUp; Grid.MouseMove += Grid_MouseMove; Grid.KeyDown += Grid_KeyDown;
+            timer.Tick += timer_Tick; Shown += FinderForm_Shown; status.TextChanged += status_TextChanged; FormClosing += FinderForm_FormClosing; FormClosed += FinderForm_FormClosed;
 
             BuildTypes(); ApplyGrid(); InitDesk(new Control[] { query, search, typesButton, sourcePanel, Grid });
         }

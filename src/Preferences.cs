@@ -10,7 +10,7 @@ public static string FilePath=Path.Combine(Environment.GetFolderPath(Environment
 /// * or *.alphanumeric, and repeats are dropped, so the list may end up empty. Font sizes outside 8
 /// to 16 are ignored.
 /// </summary>
-public static Preferences Load(string baseDir){Preferences p=new Preferences();try{if(File.Exists(FilePath)){ XElement r=XElement.Load(FilePath);string th=(string)r.Element("Theme");if(th!=null&&(th.StartsWith("R",StringComparison.OrdinalIgnoreCase)&&th.EndsWith("chling",StringComparison.OrdinalIgnoreCase)))th="Blue";if(Themes.Contains(th))p.Theme=th;bool fp;if(bool.TryParse((string)r.Element("SearchFullPath"),out fp))p.SearchFullPath=fp;XElement ft=r.Element("FileTypes");if(ft!=null){p.FileTypes.Clear();HashSet<string> seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(XElement e in ft.Elements("Type")){string pattern=((string)e.Attribute("Pattern")??"").ToLowerInvariant();bool sel;bool.TryParse((string)e.Attribute("Selected"),out sel);if(Regex.IsMatch(pattern,@"^(\*|\*\.[a-z0-9]+)$")&&seen.Add(pattern))p.FileTypes.Add(new FileType(pattern,sel));}}float font=9.0f;if(float.TryParse((string)r.Element("FontSize"),NumberStyles.Float,CultureInfo.InvariantCulture,out font)&&font>=8f&&font<=16f)p.FontSize=font;}}catch(Exception ex){DiagnosticLog.Error("settings_load",ex);}
+public static Preferences Load(string baseDir){Preferences p=new Preferences();try{if(File.Exists(FilePath)){ XElement r=XElement.Load(FilePath);string th=(string)r.Element("Theme");if(th!=null&&(th.StartsWith("R",StringComparison.OrdinalIgnoreCase)&&th.EndsWith("chling",StringComparison.OrdinalIgnoreCase)))th="Blue";if(Themes.Contains(th))p.Theme=th;bool fp;if(bool.TryParse((string)r.Element("SearchFullPath"),out fp))p.SearchFullPath=fp;XElement ft=r.Element("FileTypes");if(ft!=null){p.FileTypes.Clear();HashSet<string> seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(XElement e in ft.Elements("Type")){string pattern=((string)e.Attribute("Pattern")??"").ToLowerInvariant();bool sel;bool.TryParse((string)e.Attribute("Selected"),out sel);if(Regex.IsMatch(pattern,@"^(\*|\*\.[a-z0-9]+)$")&&seen.Add(pattern))p.FileTypes.Add(new FileType(pattern,sel));}}float font=DefaultResultsFontSize;if(float.TryParse((string)r.Element("FontSize"),NumberStyles.Float,CultureInfo.InvariantCulture,out font)&&font>=8f&&font<=16f)p.FontSize=font;}}catch(Exception ex){DiagnosticLog.Error("settings_load",ex);}
 return p;}
 /// <summary>
 /// A uniquely named temp file is swapped in, so a failed write leaves the old settings; finally
@@ -20,7 +20,7 @@ public void Save(){Directory.CreateDirectory(Path.GetDirectoryName(FilePath));st
 public Preferences(){
   string[] all={"*.ard","*.mcam","*.step","*.stp","*.txt","*.pdf","*.dxf","*.dwg","*"};
   // Only the first two defaults, *.ard and *.mcam, start selected.
-  FileTypes=new List<FileType>(all.Select((s,i)=>new FileType(s,i<2)));Theme="Graphite";FontSize=9.0f;}
+  FileTypes=new List<FileType>(all.Select((s,i)=>new FileType(s,i<2)));Theme="Graphite";FontSize=DefaultResultsFontSize;}
     public class FileType{public string Pattern;public bool Selected;public FileType(string pattern,bool selected){Pattern=pattern;Selected=selected;}}
 }
 }

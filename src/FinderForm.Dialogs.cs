@@ -106,7 +106,7 @@ namespace MagicFinder {
         private ComboBox Choice(IEnumerable<string> values, string current) {
             ComboBox c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             // An unknown current value falls back to the first entry.
-            c.Items.AddRange(values.Cast<object>().ToArray()); c.SelectedIndex = Math.Max(0, c.Items.IndexOf(current)); return c;
+            c.Items.AddRange(values.ToArray()); c.SelectedIndex = Math.Max(0, c.Items.IndexOf(current)); return c;
         }
         private void ShowSettings() {
             using (Form f = new Form { Text = "Settings", ClientSize = new Size(680, 350), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false }) {

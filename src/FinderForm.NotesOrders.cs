@@ -37,7 +37,7 @@ namespace MagicFinder
                         ComboBox combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown, AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems, Bounds = c.Bounds };
                         // The TextBox built above was never added to the form, so it is disposed
                         // here and replaced by the combo.
-                        combo.Items.AddRange(suppliers.Cast<object>().ToArray()); combo.Text = defaults[i]; c.Dispose(); c = combo;
+                        combo.Items.AddRange(suppliers); combo.Text = defaults[i]; c.Dispose(); c = combo;
                     }
                     if (n == "Part No.") ((TextBox)c).MaxLength = 160;
                     fields.Add(c); d.Controls.Add(c);
@@ -124,7 +124,6 @@ namespace MagicFinder
             // and history.
             bool visible = Managed && snapshot.desk.order && snapshot.desk.history; history.Visible = visible; bool viewing = visible && history.Checked; doneOrder.Text = viewing ? "Restore" : "Ordered";
             addOrder.Visible = editOrder.Visible = deleteOrder.Visible = true;
-            addOrder.Enabled = editOrder.Enabled = deleteOrder.Enabled = !viewing && !orderBusy;
             foreach (Control control in new Control[] { history, addOrder, editOrder, doneOrder, deleteOrder }) control.Enabled = !orderBusy;
             addOrder.Enabled = editOrder.Enabled = deleteOrder.Enabled = !viewing && !orderBusy;
             backOrder.Enabled = !orderBusy && offset > 0; nextOrder.Enabled = !orderBusy && more;
@@ -249,7 +248,7 @@ namespace MagicFinder
         /// A hidden entry hides that category and everything below it, ignoring case. "Tools" hides
         /// "tools/drills" but not "Toolset".
         /// </summary>
-        bool CategoryVisible(string cat) { bool shown = !Local.Options.Hidden.Any(x => cat.Equals(x, StringComparison.OrdinalIgnoreCase) || cat.StartsWith(x + "/", StringComparison.OrdinalIgnoreCase)); return shown; }
+        bool CategoryVisible(string cat) { return !Local.Options.Hidden.Any(x => cat.Equals(x, StringComparison.OrdinalIgnoreCase) || cat.StartsWith(x + "/", StringComparison.OrdinalIgnoreCase)); }
         /// <summary>
         /// A null category is stored as an empty string. Write errors propagate to the caller.
         /// </summary>

@@ -281,7 +281,7 @@ namespace MagicFinder {
                 }
                 DateTimePicker due = new DateTimePicker { Format = DateTimePickerFormat.Custom,
                     CustomFormat = "dd/MM/yyyy HH:mm", ShowCheckBox = true, Checked = false };
-                DateTime? oldDue = old == null ? (DateTime?)null : TaskTime(old, "due");
+                DateTime? oldDue = old == null ? null : TaskTime(old, "due");
                 // Without a stored due date, the picker starts one hour ahead but unchecked.
                 due.Value = oldDue == null ? DateTime.Now.AddHours(1) : oldDue.Value.ToLocalTime();
                 due.Checked = oldDue != null; due.SetBounds(190, 140, 250, 28);

@@ -163,7 +163,7 @@ namespace MagicFinder {
         /// Bitmaps are cached per key and shared by every row with that key.
         /// </summary>
         Bitmap GetBadge(string path) { string key=BadgeKey(path);Bitmap image;if(!images.TryGetValue(key,out image)){image=Badge(key,Color.FromArgb(105,110,118));images[key]=image;}return image; }
-        public static string BadgeDescription(string path) { string key;switch(key=BadgeKey(path)){case "ard":return "Alphacam";case "mcam":return "Mastercam";case "3D":return "3D model";default:return BadgeKey(path);} }
+        public static string BadgeDescription(string path) { string key=BadgeKey(path);switch(key){case "ard":return "Alphacam";case "mcam":return "Mastercam";case "3D":return "3D model";default:return key;} }
         /// <summary>
         /// The font shrinks in 0.25-point steps from 9 to 5 to fit 48 of the 54 pixels; text still
         /// too wide is squeezed horizontally to 48.

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the company server (https://license-service.example/) that Magic Desk talks to.
 
-Written from the program's callers (LicenseTest.Run, Local15.Request, the To Order page, the
+Written from the program's callers (LicenseTest.Run, Local.Request, the To Order page, the
 server backup and the activity ping). It keeps its state in memory. The licence part always
 refuses: api/check answers 401 and api/register records the installation as "rejected". It never
 issues a lease or an "active" status.

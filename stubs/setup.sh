@@ -21,5 +21,5 @@ fi
 gcc -shared -fPIC -O2 -o /usr/local/lib/libkernel32stub.so "$here/kernel32.c"
 ln -sfn /usr/share/zoneinfo/Europe/London "/usr/share/zoneinfo/GMT Standard Time"
 # Mono's shell execute does not reach xdg-open, so the opens that Settings sends to a chosen browser
-# or PDF application go to the chrome.exe stand-in, registered where Local15.App looks for it.
+# or PDF application go to the chrome.exe stand-in, registered where Local.App looks for it.
 csharp -e "using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe\")) k.SetValue(null, \"$here/bin/chrome.exe\");"

@@ -227,7 +227,7 @@ namespace MagicFinder
             orderLayout = history.Checked ? "history" : "orders";
             LoadLayout(orders, orderLayout);
             layoutLoading = true;
-            // Columns 6 and 7 (added and ordered times) are hidden in the active view. In history
+            // Columns 6 and 7 (ordered by and ordered time) are hidden in the active view. In history
             // they get 130 and 155 if the stored layout had them at zero. layoutLoading stops
             // these forced widths from being saved by the width-changed handler.
             try { if (!history.Checked) { orders.Columns[6].Width = 0; orders.Columns[7].Width = 0; } else { if (orders.Columns[6].Width == 0) orders.Columns[6].Width = 130; if (orders.Columns[7].Width == 0) orders.Columns[7].Width = 155; } }
